@@ -1,0 +1,347 @@
+using System;
+using System.Web;
+using System.Data;
+using System.Web.SessionState;
+using altaTec.Data;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Net.Mail;
+using altaTec.Utility;
+using System.Diagnostics;
+
+namespace altaTec.WebManager
+{
+    public class flow_endorse2
+    {
+        string flowId;
+        string nodeId;
+        string action;
+        string endorseNodeType = "1";
+
+        public string Execute(HttpContext context)
+        {
+            if (context.Session["userid"] == null)
+            {
+                context.Response.End();
+                return "回话丢失";
+            }
+
+            DataManager dm = new DataManager();
+            Stopwatch sw = new Stopwatch();  // 计时器
+            sw.Start();
+            string ss = "";
+
+            DateTime curr = DateTime.Now;
+
+
+            string res = "ok";
+            string pid = context.Request.QueryString["pid"].ToString();
+            string recordId = context.Request.QueryString["rid"].ToString();
+            string cs = context.Request.QueryString["fnid"].ToString();
+            string UserId = context.Session["userid"].ToString();
+            string UserName = context.Session["usercnname"].ToString();
+
+            string[] ts = JsSecurity.DecryptByAES(context.Request.QueryString["p"].ToString()).Split(';');
+            endorseNodeType = context.Request.QueryString["nt"].ToString(); //1加签,2转发
+            action = endorseNodeType == "1" ? "加签" : "转发";
+            string[] tss = cs.Split('.');
+            flowId = tss[0];
+            nodeId = tss[1];
+            string remark = ts[0];
+            InstanceManager instance = new InstanceManager(context,dm,pid);
+            string superedition = instance.PopedomUserID;
+
+            instance.FlowNode = cs;
+            instance.Flow.Init(recordId);
+
+            string orgDesc = instance.Flow.GetFlowState(recordId);
+            string bt = instance.Flow.GetNodeProperty(instance.Flow.CurrentNodeID, "JDLB");
+
+
+            int k, k2;
+            DataTable ttt = dm.ExecuteTable("select * from XT_LCRW where jlid=?",recordId);
+            DataTable ttt2 = dm.ExecuteTable("select * from XT_LCSL_HQ where jlid=?", recordId);
+            DataTable ttt3 = dm.ExecuteTable("select * from XT_LCSL_SPYJ where jlid=?", recordId);
+            DataRow[] drs = null;
+            DataRow[] drs2 = null;
+            DataRow tdr = null;
+            if (endorseNodeType == "1")
+            {
+                if (bt == "2")
+                {
+                    drs = ttt.Select("qtid='0' and jsrid=" + UserId + " and lcid=" + flowId + " and jdid=" + nodeId);
+                    k2 = drs.Length;
+                    if (k2 == 0)
+                    {
+                        res = "该工作已经处理！";
+                    }
+                    else
+                    {
+                        for (k = 0; k < k2; k++)
+                        {
+                            drs[k].Delete();
+                        }
+                    }
+                }
+                else
+                {
+                    //待处理标记
+                    drs = ttt.Select("qtid='0' and lcid=" + flowId + " and jdid=" + nodeId);
+                    k2 = drs.Length;
+                    if (k2 == 0)
+                    {
+                        res = "该工作已经处理！";
+                    }
+                    else
+                    {
+                        for (k = 0; k < k2; k++)
+                        {
+                            drs[k].Delete();
+                        }
+                    }
+                }
+                if (res != "ok")
+                {
+                    return res;
+                }
+                //记录状态、写流转日志
+                instance.Flow.FlowInstance.StateValue = orgDesc;
+                instance.Flow.FlowInstance.StateDescription = "加签中";
+                instance.Flow.FlowInstanceSave();
+                instance.Flow.RecordStateSave(recordId, orgDesc, "加签中", "加签");
+            }
+            ss += "01:" + sw.ElapsedMilliseconds.ToString() + "; ";
+
+            string s;
+            string yj = "";
+            string ryid;
+            string uuid;
+            string pc = "";
+            string batch = DateTime.Now.Ticks.ToString();
+            string scr;
+
+            string hqid = "";
+            drs = ttt2.Select("jd1="+nodeId+" and ryid="+UserId+" and nt=0");
+            if(drs.Length!=0)
+            {
+                hqid = drs[0]["hqid"].ToString();
+            }
+
+            if(hqid=="")
+            {
+                hqid = dm.GetNewID();
+                tdr = ttt2.NewRow();
+                tdr["hqid"] = hqid;
+                tdr["jlid"] = recordId;
+                tdr["jd1"] = nodeId;
+                tdr["jd2"] = nodeId;
+                tdr["ryid"] = UserId;
+                tdr["zt"] = "2"; //发送者状态为已处理
+                tdr["cx"] = "0";
+                tdr["ryid2"] = UserId;
+                tdr["lx"] = "0";
+                tdr["fromid"] = "0";
+                tdr["pc"] = hqid;
+                tdr["nt"] = "0";
+                ttt2.Rows.Add(tdr);
+            }
+
+            ss += "02:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            //endorseNodeType 1、加签 2、转发
+            //增加任务操作人
+            for (k = 1; k < ts.Length; k++)
+            {
+                string[] tts = ts[k].Split(',');
+                ryid = tts[0];
+                yj = yj + (k == 1 ? "" : ",") + ryid;
+                tdr = ttt2.NewRow();
+                tdr["hqid"] = dm.GetNewID();
+                tdr["jlid"] = recordId;
+                tdr["jd1"] = nodeId;
+                tdr["jd2"] = nodeId;
+                tdr["ryid"] = ryid;
+                tdr["zt"] = "0";
+                tdr["cx"] = tts[1];
+                tdr["ryid2"] = UserId;
+                tdr["lx"] = "1";
+                tdr["fromid"] = hqid;
+                tdr["pc"] = batch;
+                tdr["nt"] = endorseNodeType;
+                if(superedition!= UserId)
+                {
+                    tdr["ryid3"] = superedition;
+                }
+                ttt2.Rows.Add(tdr);
+            }
+            ss += "03:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            string pid2 = "";
+
+            drs = ttt2.Select("nt="+endorseNodeType+" and jd1=" + nodeId + " and lx=1 and fromid=" + hqid + " and pc=" + batch, "cx asc");
+            int jj = drs.Length;
+            drs2 = ttt3.Select("zt=0 and pid=0 and hqid=0 and jdid=" + instance.Flow.CurrentNodeID + " and fsrid=" + UserId);
+            if (drs2.Length != 0)
+            {
+                pid2 = drs2[0]["id"].ToString();
+            }
+            else
+            {
+                pid2 = "0";
+            }
+
+            string uuid2 = dm.GetNewID();
+            string approvalOpinionId = instance.Flow.AddNewApprovalOpinion2(ttt3, recordId, UserId, instance.Flow.CurrentNodeID, yj, remark, "提交" + action, endorseNodeType, instance.Flow.GetNodeProperty(instance.Flow.CurrentNodeID, "JDMC") + "加签", pid2, hqid);
+            ss += "04:" + sw.ElapsedMilliseconds.ToString() + "; ";
+
+            for (k = 0; k < drs.Length; k++)
+            {
+                string fromId = drs[k]["hqid"].ToString();
+                if (pc == "" || pc == drs[k]["cx"].ToString())
+                {
+                    ryid = drs[k]["ryid"].ToString();
+                    uuid = dm.GetNewID();
+                    s = remark;
+                    s = s.Replace("'", "''");
+                    scr = "";
+                    if (endorseNodeType == "1")
+                    {
+                        scr = "1"; //加签时站内短信和微信处理,转发时走全局设置
+                    }
+                    else
+                    {
+                        scr = "0";
+                    }
+
+
+                    instance.Flow.AddNewApproval2(ttt3, recordId, UserId, nodeId, ryid, endorseNodeType, instance.Flow.GetNodeProperty(nodeId, "JDMC") + action, approvalOpinionId, fromId);
+                    //发送待办
+                    string subString6 = action + "(" + instance.Flow.FlowInstance.Description + ")";
+                    if (subString6.Length > 100)
+                    {
+                        subString6 = subString6.Substring(0, 100);
+                    }
+
+                    tdr = ttt.NewRow();
+                    tdr["ID"] = uuid;
+                    tdr["LCID"] = flowId;
+                    tdr["JDID"] = nodeId;
+                    tdr["JLID"] = recordId;
+                    tdr["JSSJ"] = curr;
+                    tdr["JSRID"] = ryid;
+                    tdr["FSRID"] = UserId;
+                    tdr["LX"] = "加签";
+                    tdr["fl"] = "加签";
+                    tdr["CXMC"] = subString6;
+                    tdr["dl"] = 0;
+                    tdr["bdlrid"] = ryid;
+                    tdr["bz"] = s;
+                    tdr["jdms"] = instance.Flow.GetNodeProperty(nodeId, "JDMC");
+                    tdr["jsr"] = instance.Flow.GetUserCnName(dm,ryid);
+                    tdr["fsr"] = UserName;
+                    tdr["qtid"] = fromId;
+                    tdr["tb"] = scr;
+                    tdr["SYSTEM_ID"] = DataManager.GetSystemID();
+                    tdr["QUERY_AUTH"] = superedition;
+
+                    ttt.Rows.Add(tdr);
+
+                    string syncSystemId = instance.Flow.GetSynchronizeSystemID(nodeId);
+                    if (syncSystemId != "")
+                    {
+                        instance.Flow.SynchronizeTask2(syncSystemId, uuid, tdr);
+                    }
+
+                    string wdesc = action + "("+instance.Flow.FlowInstance.Description+")";
+                    instance.Messaging.WeChatSend(UserManager.GetUsersName(instance.SystemDataManager, ryid, "|"), instance.Flow.GetTaskWeiChatContent(wdesc, uuid, ryid), instance.Flow.FlowInstance.Description, wdesc, uuid);
+                    pc = drs[k]["cx"].ToString();
+                    ss += "05:" + sw.ElapsedMilliseconds.ToString() + "; ";
+                }
+            }//for
+
+            if (yj != "")
+            {
+                string[] ids = yj.Split(',');
+                DataTable dtNames = dm.ExecuteTable("select xingming from com_yhb where id in (" + string.Join(",", Array.ConvertAll(ids, id => "?")) + ")", ids);
+                yj = "";
+                jj = dtNames.Rows.Count;
+                for (k = 0; k < jj; k++)
+                {
+                    yj = yj + "、" + dtNames.Rows[k][0].ToString();
+                }
+                if (yj != "")
+                {
+                    if (yj.Length > 100)
+                    {
+                        yj = yj.Substring(1, 100);
+                    }
+                    else
+                    {
+                        yj = yj.Substring(1);
+                    }
+                }
+            }
+            ss += "06:" + sw.ElapsedMilliseconds.ToString() + "; ";
+
+            WriteLog(dm, instance, remark, recordId, UserId, yj);
+            ss += "07:" + sw.ElapsedMilliseconds.ToString() + "; ";
+
+            //完成待办事项及SESSION
+            if(context.Session["loginguid"]!=null)
+            {
+                instance.Flow.DeleteTaskValidate(context.Session["loginguid"].ToString());
+            }
+            ss += "08:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            if (sw.ElapsedMilliseconds > 2000)
+            {
+                dm.Operator.ExecuteNonQuery("insert into XT_ERRORLOG (id,funcode,xml) values ('" + dm.GetNewID() + "','4','flow_endfose2.ashx:" + ss + "')");
+            }
+
+            instance.Flow.XT_TASKS_DONE_SAVE();
+            dm.Operator.Save(ttt, "XT_LCRW", "id");
+            dm.Operator.Save(ttt2, "XT_LCSL_HQ", "id");
+            dm.Operator.Save(ttt3, "XT_LCSL_SPYJ", "id");
+            dm.Operator.CloseConnection();
+
+            return res;
+        }
+        //写日志
+        public void WriteLog(DataManager dm, InstanceManager instance, string remark, string recordId, string fromUserId, string userCnName)
+        {
+            DataTable dtl = dm.ExecuteTable("select * from XT_LCRZ where 1=2");
+            DataRow drl = dtl.NewRow();
+            drl["ID"] = instance.GetNewID();
+            drl["CXMC"] = instance.Flow.FlowInstanceDescription;
+            object ooo = dm.ExecuteScalar("select max(czsj) from XT_LCRZ where jlid=? and jdid_d=" + instance.Flow.CurrentNodeID, recordId);
+            if (ooo != null && ooo.ToString() != "")
+            {
+                drl["jssj"] = ooo.ToString();
+            }
+            drl["LCID"] = flowId;
+            drl["JDID"] = nodeId;
+            drl["JDMC"] = action;
+            drl["JLID"] = recordId;
+            drl["JLID"] = recordId;
+            if (endorseNodeType == "1")
+            {
+                drl["LX"] = "提交加签";
+            }
+            else
+            {
+                drl["LX"] = "转发";
+            }
+            drl["CZSJ"] = DateTime.Now;
+            drl["CZRID"] = fromUserId;
+            drl["BZ"] = remark;
+            drl["JDID_D"] = instance.Flow.CurrentNodeID;
+            drl["ZT"] = 1;
+            drl["JSR"] = userCnName;
+            dtl.Rows.Add(drl);
+            instance.SystemDbOperator.Append(dtl, "XT_LCRZ");
+
+            if (instance.SystemDbOperator.ExecuteNonQuery("update xt_lcsl_czr set lasttime=getdate() where jlid=? and ryid=" + fromUserId, recordId) == 0)
+            {
+                instance.SystemDbOperator.ExecuteNonQuery("insert into xt_lcsl_czr (jlid,ryid,lasttime) values (?," + fromUserId + ",getdate())", recordId);
+            }
+        }
+    }
+
+}
