@@ -666,7 +666,7 @@ namespace altaTec
         {
             get
             {
-                return um.ErrorDescription;
+                return um == null ? "用户名和密码不能为空" : um.ErrorDescription;
             }
         }
         #endregion

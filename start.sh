@@ -1,0 +1,34 @@
+#!/bin/sh
+# Builds, then serves web/ on http://127.0.0.1:8080 (nginx -> mono-fastcgi-server4 on 127.0.0.1:9000).
+# The database data/app.db is created from db/schema.sql with db/example.sql when absent.
+# ./start.sh stop   stops it;   ./start.sh new   starts on a new database;
+# ./start.sh test   starts on a new database, runs the tests, stops.
+set -e
+cd "$(dirname "$0")"
+root=$(pwd)
+stop() {
+    [ -f run/nginx.pid ] && nginx -p "$root/run/" -c "$root/nginx.conf" -s stop 2>/dev/null || true
+    [ -f run/fastcgi.pid ] && kill "$(cat run/fastcgi.pid)" 2>/dev/null || true
+    rm -f run/fastcgi.pid
+    sleep 1
+}
+stop
+[ "$1" = stop ] && exit 0
+[ "$1" = new ] || [ "$1" = test ] && rm -f data/app.db data/app.db-wal data/app.db-shm
+mkdir -p run/tmp data
+dotnet build altaTec.sln -v q -nologo
+MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$root/web" /socket=tcp:127.0.0.1:9000 \
+    /logfile="$root/run/fastcgi.log" /loglevels=Standard > run/fastcgi.out 2>&1 &
+echo $! > run/fastcgi.pid
+nginx -p "$root/run/" -c "$root/nginx.conf"
+# the first request opens the database (created from the schema when absent)
+for i in $(seq 60); do
+    if curl -sf -o /dev/null -d "username=&password=" -A start http://127.0.0.1:8080/login.ashx; then
+        echo "serving http://127.0.0.1:8080/"
+        [ "$1" = test ] || exit 0
+        status=0; dotnet test tests/altaTec.Tests -nologo || status=$?
+        stop; exit $status
+    fi
+    sleep 1
+done
+echo "start failed: see run/" >&2; exit 1
