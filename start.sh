@@ -1,5 +1,5 @@
 #!/bin/sh
-# Builds, then serves web/ on http://127.0.0.1:8080 (nginx -> mono-fastcgi-server4 on 127.0.0.1:9000).
+# Builds, starts the stand-ins in stubs/, then serves web/ on http://127.0.0.1:8080 (nginx -> mono-fastcgi-server4 on 127.0.0.1:9000).
 # The database data/app.db is created from db/schema.sql with db/example.sql when absent.
 # ./start.sh stop   stops it;   ./start.sh new   starts on a new database;
 # ./start.sh test   starts on a new database, runs the tests, stops.
@@ -8,8 +8,8 @@ cd "$(dirname "$0")"
 root=$(pwd)
 stop() {
     [ -f run/nginx.pid ] && nginx -p "$root/run/" -c "$root/nginx.conf" -s stop 2>/dev/null || true
-    [ -f run/fastcgi.pid ] && kill "$(cat run/fastcgi.pid)" 2>/dev/null || true
-    rm -f run/fastcgi.pid
+    for p in run/*.pid; do [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null; done
+    rm -f run/*.pid
     sleep 1
 }
 stop
@@ -17,6 +17,8 @@ stop
 [ "$1" = new ] || [ "$1" = test ] && rm -f data/app.db data/app.db-wal data/app.db-shm
 mkdir -p run/tmp data
 dotnet build altaTec.sln -v q -nologo
+python3 stubs/iplocation.py 8089 > run/iplocation.out 2>&1 &
+echo $! > run/iplocation.pid
 MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$root/web" /socket=tcp:127.0.0.1:9000 \
     /logfile="$root/run/fastcgi.log" /loglevels=Standard > run/fastcgi.out 2>&1 &
 echo $! > run/fastcgi.pid

@@ -3,7 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
+using Xunit;
+
+// Some tests change web/Web.config, which restarts the site: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace altaTec.Tests
 {
@@ -49,14 +56,58 @@ namespace altaTec.Tests
             return Post("login.ashx", "username", user, "password", password, "from", from);
         }
 
-        private static string DbPath()
+        public string Login(string user, string password, string from, string clientIp)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, Root + "login.ashx");
+            request.Headers.Add("X-Forwarded-For", clientIp);
+            request.Content = new FormUrlEncodedContent(new Dictionary<string, string> { { "username", user }, { "password", password }, { "from", from } });
+            return client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        private static string ProjectPath(string path)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "start.sh")))
             {
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             }
-            return Path.Combine(dir, "data", "app.db");
+            return Path.Combine(dir, path);
+        }
+
+        private static string DbPath()
+        {
+            return ProjectPath("data/app.db");
+        }
+
+        public static string Setting(string name)
+        {
+            return Regex.Match(File.ReadAllText(ProjectPath("web/Web.config")), "key=\"" + name + "\" value=\"([^\"]*)\"").Groups[1].Value;
+        }
+
+        /// <summary>
+        /// Changes a setting in web/Web.config; the site restarts with it.
+        /// </summary>
+        public static void SetSetting(string name, string value)
+        {
+            string path = ProjectPath("web/Web.config");
+            File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), "(key=\"" + name + "\" value=\")[^\"]*", "${1}" + value));
+            System.Threading.Thread.Sleep(1500);
+        }
+
+        /// <summary>
+        /// What DataManager.Encrypt gives with this key (another system's tokens).
+        /// </summary>
+        public static string Encrypt(string s, string key)
+        {
+            Aes aes = Aes.Create();
+            aes.Key = aes.IV = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(key));
+            byte[] data = Encoding.UTF8.GetBytes(s);
+            return BitConverter.ToString(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length)).Replace("-", "").ToLower();
+        }
+
+        public static string MD5Hash(string s)
+        {
+            return BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLower();
         }
 
         /// <summary>

@@ -1,0 +1,115 @@
+using System;
+using Xunit;
+
+namespace altaTec.Tests
+{
+    public class OtherWaysInTests
+    {
+        static OtherWaysInTests()
+        {
+            Site.Scalar("insert or ignore into COM_YHB (id,yhm,xingming,mm,keshi_id,superman) values (2,'clerk','职员',?,10,0)", Site.MD5Hash("123456"));
+            if (Site.Scalar("select keshi_id from COM_YHB_ZZ where renyuan_id=2") == null)
+            {
+                Site.Scalar("insert into COM_YHB_ZZ (renyuan_id,keshi_id,keshi_mc,zzdm,zzcs,mrzz) values (2,10,'办公室','dept','1',1)");
+            }
+        }
+
+        private static object AddressOf(string ip)
+        {
+            return Site.Scalar("select addr from XT_OnlineUsers where ip=? order by LoginTime desc limit 1", ip);
+        }
+
+        [Fact]
+        public void AddressComesFromCompanyRangesTheIpTableOrTheService()
+        {
+            var site = new Site();
+            Assert.Equal("ok", site.Login("admin", "123456", "pc", "172.18.1.1"));
+            Assert.Equal("公司浦口内网", AddressOf("172.18.1.1"));
+            Assert.Equal("ok", site.Login("admin", "123456", "pc", "127.0.0.1"));
+            Assert.Equal("本机", AddressOf("127.0.0.1"));
+            Assert.Equal("ok", site.Login("admin", "123456", "pc", "192.0.2.1"));
+            Assert.Equal("未知", AddressOf("192.0.2.1"));
+            try
+            {
+                Site.SetSetting("GetAddress", "baidu");
+                Assert.Equal("ok", new Site().Login("admin", "123456", "pc", "203.0.113.7"));
+                Assert.Equal("江苏省南京市", AddressOf("203.0.113.7"));
+                Assert.Equal("ok", new Site().Login("admin", "123456", "pc", "192.0.2.9"));
+                Assert.Equal("未知", AddressOf("192.0.2.9"));
+                Assert.NotNull(Site.Scalar("select id from XT_ERRORLOG where errDesc='未知ip192.0.2.9'"));
+            }
+            finally
+            {
+                Site.SetSetting("GetAddress", "db");
+            }
+        }
+
+        [Fact]
+        public void OnlyASupermanLogsInAsAnotherUserForDebugging()
+        {
+            var admin = new Site();
+            admin.Login();
+            Assert.Equal("ok", admin.Post("login.ashx", "action", "debug", "userid", "2"));
+            Assert.Equal("2", admin.Get("login.ashx"));
+
+            var clerk = new Site();
+            Assert.Equal("ok", clerk.Login("clerk"));
+            Assert.Equal("not allowed", clerk.Post("login.ashx", "action", "debug", "userid", "1"));
+            Assert.Equal("not logged in", new Site().Post("login.ashx", "action", "debug", "userid", "1"));
+        }
+
+        [Fact]
+        public void ATokenLogsInFromTheSameIpWithinSevenDays()
+        {
+            var site = new Site();
+            site.Login("clerk");
+            string token = site.Get("login.ashx?action=gettoken");
+
+            var other = new Site();
+            Assert.Equal("ok", other.Post("login.ashx", "token", token));
+            Assert.Equal("2", other.Get("login.ashx"));
+
+            double days = (DateTime.Now - new DateTime(2020, 1, 1)).TotalDays;
+            string key = Site.Setting("EncryptKey");
+            Assert.Equal("token refused", new Site().Post("login.ashx", "token", Site.Encrypt("2," + (days - 8).ToString("0.0") + ",2130706433", key)));
+            Assert.Equal("token refused", new Site().Post("login.ashx", "token", Site.Encrypt("2," + days.ToString("0.0") + ",2130706434", key)));
+            Assert.Equal("token refused", new Site().Post("login.ashx", "token", "0badc0de"));
+        }
+
+        [Fact]
+        public void TheMobileCookieLogsInAgainWhenTheSessionIsGone()
+        {
+            var phone = new Site("Mozilla/5.0 (Linux; Android 14)");
+            phone.Login(from: "mobile");
+
+            var later = new Site("Mozilla/5.0 (Linux; Android 14)");
+            later.Cookies.Add(new Uri(Site.Root), new System.Net.Cookie("uguid", phone.Cookie("uguid")));
+            Assert.Equal("1", later.Get("login.ashx"));
+            Assert.Equal("not logged in", new Site().Get("login.ashx"));
+        }
+
+        [Fact]
+        public void AnotherSystemsTokenIsCheckedBeforeItsUserLogsIn()
+        {
+            string key = Site.Setting("EncryptKey");
+            string token = Site.Encrypt("2,k1," + Site.MD5Hash("2k1127.0.0.1"), key);
+            var site = new Site();
+            Assert.Equal("ok", site.Post("login.ashx", "uid", "2", "token", token));
+            Assert.Equal("2", site.Get("login.ashx"));
+
+            Assert.Equal("token refused", new Site().Post("login.ashx", "uid", "1", "token", token));
+            string wrongKey = Site.Encrypt("2,k1," + Site.MD5Hash("2k1127.0.0.1"), "another key");
+            Assert.Equal("token refused", new Site().Post("login.ashx", "uid", "2", "token", wrongKey));
+        }
+
+        [Fact]
+        public void AUrlTokenHoldsTheMenuAndTheUser()
+        {
+            var site = new Site();
+            Assert.Equal("not logged in", site.Get("urltoken.ashx?menu=55"));
+            site.Login("clerk");
+            string token = site.Get("urltoken.ashx?menu=55");
+            Assert.Equal("55,2", site.Get("urltoken.ashx?token=" + Uri.EscapeDataString(token)));
+        }
+    }
+}
