@@ -3,3 +3,34 @@ insert into COM_YHB (id,yhm,xingming,mm,keshi_id,rolelevel,supervisor,position,s
 insert into COM_YHB_ZZ (renyuan_id,keshi_id,keshi_mc,zzdm,zzcs,mrzz) values (1,10,'办公室','dept','1',1);
 insert into COM_XTBL (blm,blz,fl) values ('deptname','select keshi_mc from COM_YHB_ZZ where mrzz=1 and renyuan_id=<#userid#>',1);
 insert into XT_IP (ip1,ip2,ip3,ip4) values (2130706432,2147483647,'本机','');
+-- a leave form: program 100 with its edit table, a sub-program 101 (rows), a multi-select and an attachment
+create table BG_QJD (
+  id bigint not null primary key,
+  bt nvarchar(20) null,
+  qjts int null,
+  qjlx nvarchar(100) null,
+  fj nvarchar(400) null,
+  ZTZ varchar(20) null,
+  sysuserid bigint null
+);
+create table BG_QJD_MX (
+  id bigint not null primary key,
+  zbid bigint null,
+  rq varchar(20) null,
+  sm nvarchar(100) null
+);
+insert into XT_CX (id,bt,json,LJGJZD,bjb,zj,lbb) values (100,'请假单','"saveowner":1','','BG_QJD','id','BG_QJD');
+insert into XT_CX (id,bt,json,LJGJZD,bjb,zj,lbb) values (101,'请假明细','','','BG_QJD_MX','id','BG_QJD_MX');
+insert into XT_CX_KJ (cxid,kjid,xh,kjlx,dyzd,sx,qzzdlx,KJMS) values (100,1001,1,'10','BG_QJD.bt','','1','标题');
+insert into XT_CX_KJ (cxid,kjid,xh,kjlx,dyzd,sx,qzzdlx,KJMS) values (100,1002,2,'20','BG_QJD.qjts','','2','天数');
+insert into XT_CX_KJ (cxid,kjid,xh,kjlx,dyzd,sx,qzzdlx,KJMS) values (100,1003,3,'45','BG_QJD.qjlx','table=default','1','类型');
+insert into XT_CX_KJ (cxid,kjid,xh,kjlx,dyzd,sx,qzzdlx,KJMS) values (100,1004,4,'140','BG_QJD.fj','','1','附件');
+insert into XT_CX_LBKJ (cxid,xh,kjlx,dyzd,KJMS) values (100,1,'10','bt','标题');
+insert into XT_CX_LBKJ (cxid,xh,kjlx,dyzd,KJMS) values (100,2,'140','fj','附件');
+insert into XT_CX_ZCX (cxid,glcxid,xml,GLMS) values (100,101,'<外键>zbid</外键>','请假明细');
+-- menu 10 opens the leave form at node 1 of flow 1
+insert into COM_XTCDB (ID,cdmc,cxid,lcid,jdid) values (10,'请假',100,1,1);
+insert into XT_LC (lcid,lcmc,ver,ms) values (1,'请假流程','2016','请假：<#bt#>');
+insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,CLR) values (1,1,'起草','1','2','','0','');
+insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,CLR) values (1,2,'审批','4','3','1','0','1');
+insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,CLR) values (1,3,'结束','9','','2','0','');

@@ -62,3 +62,134 @@ create table XT_ERRORLOG (
   xml nvarchar(max) null,
   errDesc nvarchar(max) null
 );
+
+create table COM_XTCDB (
+  ID bigint not null primary key,
+  cdmc nvarchar(50) null,
+  cxid bigint null,
+  lcid bigint null,
+  jdid bigint null
+);
+
+create table XT_CX (
+  id bigint not null primary key,
+  bt nvarchar(100) null,
+  json nvarchar(1000) null,
+  LJGJZD varchar(200) null,
+  bjb varchar(50) null,
+  zj varchar(50) null,
+  lbb varchar(50) null
+);
+
+create table XT_CX_KJ (
+  cxid bigint not null,
+  kjid bigint not null,
+  xh int null,
+  kjlx varchar(10) null,
+  dyzd varchar(100) null,
+  sx nvarchar(500) null,
+  qzzdlx varchar(10) null,
+  KJMS nvarchar(100) null
+);
+
+create table XT_CX_LBKJ (
+  cxid bigint not null,
+  xh int null,
+  kjlx varchar(10) null,
+  dyzd varchar(100) null,
+  KJMS nvarchar(100) null
+);
+
+create table XT_CX_ZCX (
+  cxid bigint not null,
+  glcxid bigint not null,
+  xml nvarchar(1000) null,
+  GLMS nvarchar(100) null
+);
+
+create table XT_ZDQX (
+  kjid bigint not null,
+  ryid bigint not null
+);
+
+create table xt_objectsvalues (
+  rid varchar(50) not null,
+  oid varchar(50) null,
+  val nvarchar(200) null
+);
+
+create table XT_FILE_LOG (
+  file_md5 varchar(50) not null primary key,
+  file_path nvarchar(200) null,
+  file_name nvarchar(200) null,
+  file_full nvarchar(400) null
+);
+
+create table XT_LC (
+  lcid bigint not null primary key,
+  lcmc nvarchar(100) null,
+  ver varchar(10) null,
+  ms nvarchar(500) null
+);
+
+create table XT_LCJD (
+  lcid bigint not null,
+  jdid bigint not null,
+  JDMC nvarchar(50) null,
+  JDLB varchar(10) null,
+  XJJD varchar(100) null,
+  SJJD varchar(100) null,
+  FZLX varchar(10) null,
+  TJ nvarchar(500) null,
+  CLR nvarchar(500) null,
+  PARAM nvarchar(500) null,
+  QZZD varchar(50) null,
+  QZTJ nvarchar(500) null,
+  flzd varchar(50) null,
+  flbl varchar(50) null
+);
+
+create table XT_LCSL (
+  jlid varchar(50) not null primary key,
+  lcid bigint null,
+  STARTTIME datetime null,
+  STARTOPERATOR bigint null,
+  STARTOPERATORCN nvarchar(50) null,
+  STATE int null,
+  OBJECTID varchar(50) null,
+  MS nvarchar(100) null
+);
+
+create table XT_LCRW (
+  ID bigint not null primary key,
+  lcid bigint null,
+  jdid bigint null,
+  jlid varchar(50) null,
+  jssj datetime null,
+  JSRID bigint null,
+  FSRID bigint null,
+  LX nvarchar(20) null,
+  CXMC nvarchar(100) null,
+  dl int null,
+  bdlrid bigint null,
+  fl nvarchar(100) null,
+  SYSTEM_ID varchar(20) null
+);
+
+create table XT_LCSL_SPYJ (
+  id bigint not null primary key,
+  lcid bigint null,
+  lcms nvarchar(100) null,
+  jdms nvarchar(50) null,
+  jdid bigint null,
+  jlid varchar(50) null,
+  fsrid bigint null,
+  fsr nvarchar(50) null,
+  jssj datetime null,
+  spjg nvarchar(50) null,
+  zt varchar(10) null,
+  lx varchar(10) null,
+  pid bigint null,
+  hqid bigint null,
+  yfsrid bigint null
+);

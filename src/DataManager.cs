@@ -158,6 +158,7 @@ namespace altaTec
                         dt.Rows.Add(row);
                     }
                 }
+                dt.AcceptChanges();
                 return dt;
             });
         }

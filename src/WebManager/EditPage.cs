@@ -74,7 +74,7 @@ namespace altaTec.WebManager
         public string Save()
         {
             dataManager = new DataManager();
-            string dbType = dataManager.Operator.DbType;
+            eDatabaseTypes dbType = dataManager.Operator.DbType;
             string RecordId = "";
             doc = new XmlDocument();
             DateTime currentDate = DateTime.Now;

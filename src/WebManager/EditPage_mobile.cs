@@ -41,6 +41,7 @@ namespace altaTec.WebManager
             string datasets = context.Request["d"].ToString();
             string paras = context.Request["p"].ToString();
             dm = new DataManager();
+            this.userId = context.Session["userid"].ToString();
 
             try
             {

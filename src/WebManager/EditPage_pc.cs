@@ -62,7 +62,7 @@ namespace altaTec.WebManager
         public string Save()
         {
             dataManager = new DataManager();
-            DataBaseType dbType = dataManager.Operator.DbType;
+            altaTec.Data.eDatabaseTypes dbType = dataManager.Operator.DbType;
             string retStr = "";
             string recordID = "";
             doc = new System.Xml.XmlDocument();

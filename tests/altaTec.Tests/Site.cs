@@ -45,6 +45,24 @@ namespace altaTec.Tests
             return client.GetStringAsync(Root + path).Result;
         }
 
+        private static long lastId = long.Parse(DateTime.Now.ToString("MMddHHmmss")) * 100;
+
+        /// <summary>
+        /// A record id no earlier run has used.
+        /// </summary>
+        public static string NewId()
+        {
+            return System.Threading.Interlocked.Increment(ref lastId).ToString();
+        }
+
+        /// <summary>
+        /// Saves the edit page document as the pc page sends it.
+        /// </summary>
+        public string SavePc(string xml)
+        {
+            return Post("save.ashx", "xmlstr", Uri.EscapeDataString(xml));
+        }
+
         public string Cookie(string name)
         {
             Cookie c = Cookies.GetCookies(new Uri(Root))[name];
@@ -108,6 +126,11 @@ namespace altaTec.Tests
         public static string MD5Hash(string s)
         {
             return BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLower();
+        }
+
+        public static string Text(string sql, params object[] values)
+        {
+            return Convert.ToString(Scalar(sql, values));
         }
 
         /// <summary>
