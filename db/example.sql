@@ -34,3 +34,6 @@ insert into XT_LC (lcid,lcmc,ver,ms) values (1,'请假流程','2016','请假：<
 insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,CLR) values (1,1,'起草','1','2','','0','');
 insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,CLR) values (1,2,'审批','4','3','1','0','1');
 insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,CLR) values (1,3,'结束','9','','2','0','');
+-- two leave forms with attachments (files under web/app_files/example), for packing from the list
+insert into BG_QJD (id,bt,qjts,fj) values (1,'示例一',3,'请假说明*/app_files/example/请假说明.txt.0001|日程*/app_files/example/日程.txt.0002');
+insert into BG_QJD (id,bt,qjts,fj) values (2,'示例二',1,'证明*/app_files/example/证明.txt.0003');

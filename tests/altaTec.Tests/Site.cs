@@ -63,6 +63,11 @@ namespace altaTec.Tests
             return Post("save.ashx", "xmlstr", Uri.EscapeDataString(xml));
         }
 
+        public byte[] GetBytes(string path)
+        {
+            return client.GetByteArrayAsync(Root + path).Result;
+        }
+
         public string Cookie(string name)
         {
             Cookie c = Cookies.GetCookies(new Uri(Root))[name];
