@@ -19,6 +19,8 @@ mkdir -p run/tmp data
 dotnet build altaTec.sln -v q -nologo
 python3 stubs/iplocation.py 8089 > run/iplocation.out 2>&1 &
 echo $! > run/iplocation.pid
+python3 stubs/wechat.py 8090 > run/wechat.out 2>&1 &
+echo $! > run/wechat.pid
 MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$root/web" /socket=tcp:127.0.0.1:9000 \
     /logfile="$root/run/fastcgi.log" /loglevels=Standard > run/fastcgi.out 2>&1 &
 echo $! > run/fastcgi.pid

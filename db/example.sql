@@ -28,12 +28,16 @@ insert into XT_CX_KJ (cxid,kjid,xh,kjlx,dyzd,sx,qzzdlx,KJMS) values (100,1004,4,
 insert into XT_CX_LBKJ (cxid,xh,kjlx,dyzd,KJMS) values (100,1,'10','bt','标题');
 insert into XT_CX_LBKJ (cxid,xh,kjlx,dyzd,KJMS) values (100,2,'140','fj','附件');
 insert into XT_CX_ZCX (cxid,glcxid,xml,GLMS) values (100,101,'<外键>zbid</外键>','请假明细');
--- menu 10 opens the leave form at node 1 of flow 1
+-- menu 10 opens the leave form at node 1 of flow 1, menus 11 and 12 at the approval nodes 2 and 4;
+-- from node 1 a leave of up to 3 days goes to node 2, a longer one to node 4; both end at node 3
 insert into COM_XTCDB (ID,cdmc,cxid,lcid,jdid) values (10,'请假',100,1,1);
+insert into COM_XTCDB (ID,cdmc,cxid,lcid,jdid) values (11,'部门审批',100,1,2);
+insert into COM_XTCDB (ID,cdmc,cxid,lcid,jdid) values (12,'领导审批',100,1,4);
 insert into XT_LC (lcid,lcmc,ver,ms) values (1,'请假流程','2016','请假：<#bt#>');
-insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,CLR) values (1,1,'起草','1','2','','0','');
-insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,CLR) values (1,2,'审批','4','3','1','0','1');
-insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,CLR) values (1,3,'结束','9','','2','0','');
+insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,TJ,CLR) values (1,1,'起草','1','2,4','','1','','<#sysuserid#>');
+insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,TJ,CLR) values (1,2,'部门审批','4','3','1','0','<#qjts#> <= 3','1');
+insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,TJ,CLR) values (1,4,'领导审批','1','3','1','0','<#qjts#> > 3','1,2');
+insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,TJ,CLR) values (1,3,'结束','9','','2,4','0','','');
 -- two leave forms with attachments (files under web/app_files/example), for packing from the list
 insert into BG_QJD (id,bt,qjts,fj) values (1,'示例一',3,'请假说明*/app_files/example/请假说明.txt.0001|日程*/app_files/example/日程.txt.0002');
 insert into BG_QJD (id,bt,qjts,fj) values (2,'示例二',1,'证明*/app_files/example/证明.txt.0003');

@@ -157,7 +157,9 @@ create table XT_LCSL (
   STARTOPERATORCN nvarchar(50) null,
   STATE int null,
   OBJECTID varchar(50) null,
-  MS nvarchar(100) null
+  MS nvarchar(100) null,
+  ZTZ varchar(20) null,
+  ZTMS nvarchar(50) null
 );
 
 create table XT_LCRW (
@@ -173,7 +175,14 @@ create table XT_LCRW (
   dl int null,
   bdlrid bigint null,
   fl nvarchar(100) null,
-  SYSTEM_ID varchar(20) null
+  SYSTEM_ID varchar(20) null,
+  qtid bigint not null default 0,
+  bz nvarchar(500) null,
+  jdms nvarchar(50) null,
+  jsr nvarchar(50) null,
+  fsr nvarchar(50) null,
+  tb varchar(10) null,
+  QUERY_AUTH varchar(50) null
 );
 
 create table XT_LCSL_SPYJ (
@@ -191,5 +200,64 @@ create table XT_LCSL_SPYJ (
   lx varchar(10) null,
   pid bigint null,
   hqid bigint null,
-  yfsrid bigint null
+  yfsrid bigint null,
+  czsj datetime null,
+  yj nvarchar(500) null
+);
+
+create table XT_LCRZ (
+  ID bigint not null primary key,
+  LCID bigint null,
+  JDID bigint null,
+  JDMC nvarchar(50) null,
+  JLID varchar(50) null,
+  LX nvarchar(20) null,
+  CZSJ datetime null,
+  CZRID bigint null,
+  BZ nvarchar(500) null,
+  JDID_D bigint null,
+  ZT int null,
+  JSR nvarchar(500) null,
+  jssj datetime null,
+  CXMC nvarchar(100) null
+);
+
+create table XT_TASKS_DONE (
+  ID bigint not null,
+  LCID bigint null,
+  JDID bigint null,
+  JLID varchar(50) null,
+  JSSJ datetime null,
+  JSRID bigint null,
+  FSRID bigint null,
+  LX nvarchar(20) null,
+  CXMC nvarchar(100) null,
+  fl nvarchar(100) null,
+  wcsj datetime null,
+  czrid bigint null
+);
+
+create table XT_TASK_VALIDATE (
+  guid varchar(50) not null,
+  jlid varchar(50) null
+);
+
+create table XT_LCJD_CheckList (
+  id bigint not null primary key,
+  lcid bigint null,
+  jdid bigint null,
+  ms nvarchar(200) null,
+  sfbx nvarchar(10) null
+);
+
+create table xt_lcsl_ck (
+  id bigint not null primary key,
+  jlid varchar(50) null,
+  lcid varchar(20) null,
+  jdid varchar(20) null,
+  项目 nvarchar(200) null,
+  必须 nvarchar(10) null,
+  结果 nvarchar(10) null,
+  意见 nvarchar(500) null,
+  yjid bigint null
 );

@@ -14,10 +14,36 @@ namespace altaTec.WebManager
         private DataTable nodes;
         private string recordId;
 
+        private DataTable dtInstance;
+        private DataTable dtTasks;
+        private DataTable dtOpinions;
+        private DataTable dtLog;
+        private DataTable dtDone;
+        private string recordState;
+
         public FlowManager(InstanceManager instance)
         {
             this.instance = instance;
+            MenuID = instance.MenuID;
         }
+
+        /// <summary>
+        /// 当前动作：请求action=return时为退回，否则为发送
+        /// </summary>
+        public string CurrNodeAction
+        {
+            get { return instance.Context.Request["action"] == "return" ? "退回" : "发送"; }
+        }
+
+        /// <summary>
+        /// GetExpression得到的可转移节点，以逗号分隔
+        /// </summary>
+        public string ExpressionNodeIDList { get; private set; }
+
+        /// <summary>
+        /// 可转移节点间的关系：and、xor、or
+        /// </summary>
+        public string ExpressionRelation { get; private set; }
 
         public InstanceManager Instance
         {
@@ -29,10 +55,7 @@ namespace altaTec.WebManager
             get { return instance.SystemDataManager; }
         }
 
-        public string MenuID
-        {
-            get { return instance.MenuID; }
-        }
+        public string MenuID { get; set; }
 
         public string FlowID
         {
@@ -98,6 +121,258 @@ namespace altaTec.WebManager
         public string FlowInstanceDescription2
         {
             get { return FlowInstanceDescription; }
+        }
+
+        /// <summary>
+        /// 计算当前节点可转移的节点：发送时为条件成立的下级节点，退回时为记录经过的节点
+        /// </summary>
+        /// <returns>可转移的节点，没有时为""</returns>
+        public string GetExpression(string recordId)
+        {
+            if (CurrNodeAction == "退回")
+            {
+                ExpressionRelation = "xor";
+                ExpressionNodeIDList = "";
+                foreach (DataRow dr in SysDataManager.ExecuteTable("select JDID from XT_LCRZ where jlid=? and LX='发送' order by CZSJ", recordId).Rows)
+                {
+                    string node = dr[0].ToString();
+                    if (node != CurrentNodeID && ("," + ExpressionNodeIDList + ",").IndexOf("," + node + ",") == -1)
+                    {
+                        ExpressionNodeIDList += (ExpressionNodeIDList == "" ? "" : ",") + node;
+                    }
+                }
+            }
+            else
+            {
+                ExpressionRelation = new SendUIPage().FZLX(this, CurrentNodeID);
+                ExpressionNodeIDList = GetNextNodes(CurrentNodeID, recordId);
+            }
+            return ExpressionNodeIDList;
+        }
+
+        /// <summary>
+        /// 节点的下级节点（XJJD）中条件（TJ，记录标签替换后的SQL条件）成立的节点
+        /// </summary>
+        public string GetNextNodes(string nodeId, string recordId)
+        {
+            Init(recordId);
+            string list = "";
+            foreach (string next in GetNodeProperty(nodeId, "XJJD").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string condition = GetNodeProperty(next, "TJ");
+                if (condition == "" || SysDataManager.ExecuteScalar("select case when " + instance.Tag.ReplaceExpression(condition, "") + " then 1 else 0 end").ToString() == "1")
+                {
+                    list += (list == "" ? "" : ",") + next;
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// 记录的流程状态值
+        /// </summary>
+        public string GetFlowState(string recordId)
+        {
+            object state = SysDataManager.ExecuteScalar("select ZTZ from XT_LCSL where jlid=?", recordId);
+            return state == null ? "" : state.ToString();
+        }
+
+        public bool IsNodeType4(string nodeId)
+        {
+            return GetNodeProperty(nodeId, "JDLB") == "4";
+        }
+
+        /// <summary>
+        /// 节点的处理人：发送时为节点设置的处理人（CLR，可含标签），退回时为处理过该节点的人
+        /// </summary>
+        public IList<Item> GetUsers(string action, string recordId, string flowId, string nodeId)
+        {
+            List<Item> list = new List<Item>();
+            string ids = "";
+            if (action == "退回")
+            {
+                foreach (DataRow dr in SysDataManager.ExecuteTable("select distinct CZRID from XT_LCRZ where jlid=? and JDID=? and LX='发送'", recordId, nodeId).Rows)
+                {
+                    ids += "," + dr[0];
+                }
+            }
+            else
+            {
+                Init(recordId);
+                ids = instance.Tag.ReplaceExpression(GetNodeProperty(nodeId, "CLR"), "");
+            }
+            foreach (string id in ids.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                list.Add(new Item(id, UserManager.GetUserCnName(SysDataManager, id)));
+            }
+            return list;
+        }
+
+        public IList<Item> GetNodeUsers(string action, string recordId, string flowId, string nodeId)
+        {
+            return GetUsers(action, recordId, flowId, nodeId);
+        }
+
+        /// <summary>
+        /// 读取记录的流程数据：实例、任务、审批意见
+        /// </summary>
+        public void GetFlowData()
+        {
+            dtInstance = SysDataManager.ExecuteTable("select * from XT_LCSL where jlid=?", recordId);
+            dtTasks = SysDataManager.ExecuteTable("select * from XT_LCRW where jlid=?", recordId);
+            dtOpinions = SysDataManager.ExecuteTable("select * from XT_LCSL_SPYJ where jlid=?", recordId);
+            dtLog = SysDataManager.ExecuteTable("select * from XT_LCRZ where 1=2");
+            dtDone = SysDataManager.ExecuteTable("select * from XT_TASKS_DONE where 1=2");
+            recordState = null;
+        }
+
+        /// <summary>
+        /// 写入流程数据和记录的状态
+        /// </summary>
+        public void SubmitFlowData()
+        {
+            SysDataManager.Operator.Save(dtInstance, "XT_LCSL", "jlid");
+            SysDataManager.Operator.Save(dtTasks, "XT_LCRW", "ID");
+            SysDataManager.Operator.Save(dtOpinions, "XT_LCSL_SPYJ", "id");
+            SysDataManager.Operator.Append(dtLog, "XT_LCRZ");
+            SysDataManager.Operator.Append(dtDone, "XT_TASKS_DONE");
+            if (recordState != null)
+            {
+                instance.BusinessDataManager.ExecuteNonQuery("update " + instance.Program.EditTableName + " set ZTZ=? where " + instance.Program.PrimaryKey + "=?", recordState, recordId);
+            }
+        }
+
+        /// <summary>
+        /// 发送
+        /// </summary>
+        /// <param name="nodes">发送到的节点，以逗号分隔</param>
+        /// <param name="users">各节点的接收人，节点内以逗号、节点间以分号分隔</param>
+        /// <param name="sms">1时微信通知接收人</param>
+        /// <returns>错误信息，成功时为""</returns>
+        public string Send2016(string userId, string action, string nodes, string users, string ccNodes, string ccUsers, string remark, string sms, string param)
+        {
+            return Send(userId, action, nodes, users, remark, sms, action);
+        }
+
+        /// <summary>
+        /// 审批节点的发送，param为审批结果
+        /// </summary>
+        public string ApproveSend2016(string userId, string action, string nodes, string users, string ccNodes, string ccUsers, string remark, string sms, string param)
+        {
+            return Send(userId, action, nodes, users, remark, sms, param);
+        }
+
+        private string Send(string userId, string action, string nodes, string users, string remark, string sms, string result)
+        {
+            string current = CurrentNodeID;
+            DataRow[] tasks = dtTasks.Select("jdid=" + current + " and jsrid=" + userId + " and qtid=0");
+            if (tasks.Length == 0)
+            {
+                return "该工作已经处理！";
+            }
+            if (GetNodeProperty(current, "JDLB") != "2")
+            {
+                tasks = dtTasks.Select("jdid=" + current + " and qtid=0");
+            }
+            DateTime now = DateTime.Now;
+            foreach (DataRow task in tasks)
+            {
+                DataRow done = dtDone.NewRow();
+                foreach (DataColumn dc in dtDone.Columns)
+                {
+                    if (dtTasks.Columns.Contains(dc.ColumnName))
+                    {
+                        done[dc] = task[dc.ColumnName];
+                    }
+                }
+                done["wcsj"] = now;
+                done["czrid"] = userId;
+                dtDone.Rows.Add(done);
+                task.Delete();
+            }
+            foreach (DataRow opinion in dtOpinions.Select("jdid=" + current + " and fsrid=" + userId + " and zt='0'"))
+            {
+                opinion["zt"] = "1";
+                opinion["czsj"] = now;
+                opinion["spjg"] = result;
+                opinion["yj"] = remark;
+            }
+            string description = FlowInstanceDescription;
+            if (dtTasks.Select("jdid=" + current + " and qtid=0").Length != 0)
+            {
+                //会签节点还有人未处理
+                AddLog(userId, current, action, remark, "", now);
+                return "";
+            }
+            string[] nodeIds = nodes.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] userLists = users.Split(';');
+            for (int i = 0; i < nodeIds.Length; i++)
+            {
+                string node = nodeIds[i];
+                string receivers = i < userLists.Length ? userLists[i] : "";
+                string names = "";
+                bool isEnd = GetNodeProperty(node, "XJJD") == "";
+                foreach (string receiver in receivers.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string name = UserManager.GetUserCnName(SysDataManager, receiver);
+                    names += (names == "" ? "" : ",") + name;
+                    if (isEnd)
+                    {
+                        continue;
+                    }
+                    string taskId = SysDataManager.GetNewID();
+                    dtTasks.Rows.Add(taskId, FlowID, node, recordId, now, receiver, userId, action, description, 0, receiver, FlowName, DataManager.GetSystemID(), 0, remark, GetNodeProperty(node, "JDMC"), name, UserManager.GetUserCnName(SysDataManager, userId));
+                    dtOpinions.Rows.Add(SysDataManager.GetNewID(), FlowID, description, GetNodeProperty(node, "JDMC"), node, recordId, receiver, name, now, "待处理", "0", "0", "0", "0", userId);
+                    if (sms == "1")
+                    {
+                        instance.Messaging.WeChatSend(UserManager.GetUsersName(SysDataManager, receiver, "|"), GetTaskWeiChatContent(description, taskId, receiver), description, FlowName, taskId);
+                    }
+                }
+                AddLog(userId, node, action, remark, names, now);
+                if (i == 0)
+                {
+                    recordState = "N" + node + "A";
+                    foreach (DataRow dr in dtInstance.Rows)
+                    {
+                        dr["ZTZ"] = recordState;
+                        dr["STATE"] = isEnd ? 1 : 0;
+                    }
+                }
+            }
+            return "";
+        }
+
+        private void AddLog(string userId, string toNode, string action, string remark, string receivers, DateTime now)
+        {
+            dtLog.Rows.Add(SysDataManager.GetNewID(), FlowID, CurrentNodeID, GetNodeProperty(CurrentNodeID, "JDMC"), recordId, action, now, userId, remark, toNode, 1, receivers, null, FlowInstanceDescription);
+        }
+
+        /// <summary>
+        /// 记录自动发送跳过的节点
+        /// </summary>
+        public void SaveSkipNodes(string recordId, string currentNodeId, string userId, string skipNodes)
+        {
+            foreach (string node in skipNodes.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                SysDataManager.ExecuteNonQuery("insert into XT_LCRZ (ID,LCID,JDID,JDMC,JLID,LX,CZSJ,CZRID,JDID_D,ZT) values (?,?,?,?,?,'跳过',getdate(),?,?,1)",
+                    SysDataManager.GetNewID(), FlowID, currentNodeId, GetNodeProperty(node, "JDMC"), recordId, userId, node);
+            }
+        }
+
+        /// <summary>
+        /// 删除登录的任务验证信息
+        /// </summary>
+        public void DeleteTaskValidate(string loginGuid)
+        {
+            SysDataManager.ExecuteNonQuery("delete XT_TASK_VALIDATE where guid=?", loginGuid);
+        }
+
+        /// <summary>
+        /// 待办的微信通知内容
+        /// </summary>
+        public string GetTaskWeiChatContent(string description, string taskId, string userId)
+        {
+            return description + "（待办编号：" + taskId + "）";
         }
 
         /// <summary>

@@ -115,6 +115,11 @@ namespace altaTec.WebManager
             return context.Request[name] ?? "";
         }
 
+        public Messaging Messaging
+        {
+            get { return new Messaging(); }
+        }
+
         public string GetNewID()
         {
             return dm.GetNewID();

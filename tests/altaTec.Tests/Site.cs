@@ -128,6 +128,37 @@ namespace altaTec.Tests
             return BitConverter.ToString(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length)).Replace("-", "").ToLower();
         }
 
+        /// <summary>
+        /// What the send dialog's script gives with crypto-js: AES, key and IV the JsAesKey setting, base64.
+        /// </summary>
+        public static string EncryptForScript(string s)
+        {
+            Aes aes = Aes.Create();
+            aes.Key = aes.IV = Encoding.UTF8.GetBytes(Setting("JsAesKey"));
+            byte[] data = Encoding.UTF8.GetBytes(s);
+            return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length));
+        }
+
+        /// <summary>
+        /// Saves a new leave form of menu 10 with so many days, entered in its flow at node 1.
+        /// </summary>
+        public string NewLeave(string title, int days)
+        {
+            string id = NewId();
+            SavePc("<root><p10 mid=\"\" flow=\"1.1\" originalpk=\"\" temppk=\"" + id + "\"><id></id><e1001>" + title + "</e1001><e1002>" + days
+                + "</e1002><e1003></e1003><e1004></e1004></p10></root>");
+            return id;
+        }
+
+        /// <summary>
+        /// Sends records as the send dialog does: action 1 sends, 0 approves, return returns.
+        /// </summary>
+        public string Send(string menu, string records, string nodes, string users, string action, string param = "", string ck = "", string m = "0")
+        {
+            return Get("send.ashx?proid=" + menu + "&recid=" + records + "&nodes=" + nodes + "&users=" + Uri.EscapeDataString(users) + "&remark=" + Uri.EscapeDataString(Uri.EscapeDataString("备注"))
+                + "&m=" + m + "&param=" + Uri.EscapeDataString(param) + "&action=" + action + "&ck=" + Uri.EscapeDataString(ck));
+        }
+
         public static string MD5Hash(string s)
         {
             return BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLower();
