@@ -261,3 +261,34 @@ create table xt_lcsl_ck (
   意见 nvarchar(500) null,
   yjid bigint null
 );
+
+create table XT_LCSL_HQ (
+  hqid bigint not null primary key,
+  jlid varchar(50) null,
+  jd1 bigint null,
+  jd2 bigint null,
+  ryid bigint null,
+  zt int null,
+  cx int null,
+  ryid2 bigint null,
+  lx int null,
+  fromid bigint null,
+  pc bigint null,
+  nt int null,
+  ryid3 bigint null
+);
+
+create table xt_lcsl_czr (
+  jlid varchar(50) not null,
+  ryid bigint not null,
+  lasttime datetime null
+);
+
+create table XT_LCRW_SYNC (
+  SYSTEM_ID varchar(20) null,
+  rwid bigint null,
+  jlid varchar(50) null,
+  jsrid bigint null,
+  cxmc nvarchar(100) null,
+  jssj datetime null
+);

@@ -20,6 +20,7 @@ namespace altaTec.WebManager
         private DataTable dtLog;
         private DataTable dtDone;
         private string recordState;
+        private FlowInstance flowInstance;
 
         public FlowManager(InstanceManager instance)
         {
@@ -106,6 +107,7 @@ namespace altaTec.WebManager
         public void Init(string recordId)
         {
             this.recordId = recordId;
+            flowInstance = null;
             instance.PrimaryKeyValue = recordId;
             instance.Tag.BusinessDataRow = instance.EditDataRow;
         }
@@ -365,6 +367,91 @@ namespace altaTec.WebManager
         public void DeleteTaskValidate(string loginGuid)
         {
             SysDataManager.ExecuteNonQuery("delete XT_TASK_VALIDATE where guid=?", loginGuid);
+        }
+
+        /// <summary>
+        /// 记录的流程实例
+        /// </summary>
+        public FlowInstance FlowInstance
+        {
+            get
+            {
+                if (flowInstance == null)
+                {
+                    DataRow dr = SysDataManager.ExecuteTable("select ZTZ,ZTMS,MS from XT_LCSL where jlid=?", recordId).Rows[0];
+                    flowInstance = new FlowInstance();
+                    flowInstance.StateValue = dr["ZTZ"].ToString();
+                    flowInstance.StateDescription = dr["ZTMS"].ToString();
+                    flowInstance.Description = dr["MS"].ToString();
+                }
+                return flowInstance;
+            }
+        }
+
+        public void FlowInstanceSave()
+        {
+            SysDataManager.ExecuteNonQuery("update XT_LCSL set ZTZ=?,ZTMS=?,MS=? where jlid=?", FlowInstance.StateValue, FlowInstance.StateDescription, FlowInstance.Description, recordId);
+        }
+
+        /// <summary>
+        /// 保存记录的状态，并记入流转日志
+        /// </summary>
+        public void RecordStateSave(string recordId, string stateValue, string stateDescription, string action)
+        {
+            instance.BusinessDataManager.ExecuteNonQuery("update " + instance.Program.EditTableName + " set ZTZ=? where " + instance.Program.PrimaryKey + "=?", stateValue, recordId);
+            SysDataManager.ExecuteNonQuery("insert into XT_LCRZ (ID,LCID,JDID,JDMC,JLID,LX,CZSJ,CZRID,BZ,JDID_D,ZT) values (?,?,?,?,?,?,getdate(),?,?,?,1)",
+                SysDataManager.GetNewID(), FlowID, CurrentNodeID, GetNodeProperty(CurrentNodeID, "JDMC"), recordId, action, instance.PopedomUserID, stateDescription, CurrentNodeID);
+        }
+
+        /// <summary>
+        /// 增加用户已提交的审批意见
+        /// </summary>
+        /// <returns>意见ID</returns>
+        public string AddNewApprovalOpinion2(DataTable dt, string recordId, string userId, string nodeId, string userIds, string remark, string result, string type, string nodeDescription, string pid, string hqid)
+        {
+            string id = SysDataManager.GetNewID();
+            DateTime now = DateTime.Now;
+            dt.Rows.Add(id, FlowID, FlowInstance.Description, nodeDescription, nodeId, recordId, userId, GetUserCnName(SysDataManager, userId), now, result, "1", type, pid, hqid, userId, now, remark);
+            return id;
+        }
+
+        /// <summary>
+        /// 为用户增加待处理的审批意见
+        /// </summary>
+        public void AddNewApproval2(DataTable dt, string recordId, string fromUserId, string nodeId, string userId, string type, string nodeDescription, string pid, string hqid)
+        {
+            dt.Rows.Add(SysDataManager.GetNewID(), FlowID, FlowInstance.Description, nodeDescription, nodeId, recordId, userId, GetUserCnName(SysDataManager, userId), DateTime.Now, "待处理", "0", type, pid, hqid, fromUserId);
+        }
+
+        public string GetUserCnName(DataManager dm, string userId)
+        {
+            return UserManager.GetUserCnName(dm, userId);
+        }
+
+        /// <summary>
+        /// 节点设置（PARAM的system）中的另一系统，没有时为""
+        /// </summary>
+        public string GetSynchronizeSystemID(string nodeId)
+        {
+            string systemId = StringHelper.GetParamValue(GetNodeProperty(nodeId, "PARAM"), "system");
+            return systemId == DataManager.GetSystemID() ? "" : systemId;
+        }
+
+        /// <summary>
+        /// 保存待办，供另一系统取走
+        /// </summary>
+        public void SynchronizeTask2(string systemId, string taskId, DataRow task)
+        {
+            SysDataManager.ExecuteNonQuery("insert into XT_LCRW_SYNC (SYSTEM_ID,rwid,jlid,jsrid,cxmc,jssj) values (?,?,?,?,?,getdate())", systemId, taskId, recordId, task["JSRID"], task["CXMC"]);
+        }
+
+        /// <summary>
+        /// 当前用户在当前节点的待办记为已办
+        /// </summary>
+        public void XT_TASKS_DONE_SAVE()
+        {
+            SysDataManager.ExecuteNonQuery("insert into XT_TASKS_DONE (ID,LCID,JDID,JLID,JSSJ,JSRID,FSRID,LX,CXMC,fl,wcsj,czrid) select ID,lcid,jdid,jlid,jssj,JSRID,FSRID,LX,CXMC,fl,getdate(),JSRID from XT_LCRW where jlid=? and jdid=? and JSRID=? and qtid=0",
+                recordId, CurrentNodeID, instance.PopedomUserID);
         }
 
         /// <summary>

@@ -5,11 +5,6 @@ namespace altaTec.Tests
 {
     public class EditPageTests
     {
-        static EditPageTests()
-        {
-            new OtherWaysInTests();
-        }
-
         /// <summary>
         /// The leave form of menu 10 as the pc page sends it, with its detail rows.
         /// </summary>

@@ -5,15 +5,6 @@ namespace altaTec.Tests
 {
     public class OtherWaysInTests
     {
-        static OtherWaysInTests()
-        {
-            Site.Scalar("insert or ignore into COM_YHB (id,yhm,xingming,mm,keshi_id,superman) values (2,'clerk','职员',?,10,0)", Site.MD5Hash("123456"));
-            if (Site.Scalar("select keshi_id from COM_YHB_ZZ where renyuan_id=2") == null)
-            {
-                Site.Scalar("insert into COM_YHB_ZZ (renyuan_id,keshi_id,keshi_mc,zzdm,zzcs,mrzz) values (2,10,'办公室','dept','1',1)");
-            }
-        }
-
         private static object AddressOf(string ip)
         {
             return Site.Scalar("select addr from XT_OnlineUsers where ip=? order by LoginTime desc limit 1", ip);

@@ -5,11 +5,6 @@ namespace altaTec.Tests
 {
     public class SendTests
     {
-        static SendTests()
-        {
-            new OtherWaysInTests();
-        }
-
         /// <summary>
         /// The record's open tasks as node:user:kind, by node and user.
         /// </summary>
@@ -110,7 +105,7 @@ namespace altaTec.Tests
             Assert.Equal("", site.Send("10", first + "," + second, "2", "2", "1", m: "1"));
             Assert.Equal("2:2:发送", Tasks(first));
             Assert.Equal("2:2:发送", Tasks(second));
-            string messages = new System.Net.WebClient { Encoding = System.Text.Encoding.UTF8 }.DownloadString("http://127.0.0.1:8090/messages");
+            string messages = Site.WeChatMessages();
             object task = Site.Scalar("select ID from XT_LCRW where jlid=?", second);
             Assert.Contains("\"touser\": \"clerk\", \"title\": \"请假：二\", \"description\": \"请假流程\", \"content\": \"请假：二（待办编号：" + task + "）\"", messages);
         }

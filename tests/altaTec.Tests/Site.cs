@@ -159,6 +159,14 @@ namespace altaTec.Tests
                 + "&m=" + m + "&param=" + Uri.EscapeDataString(param) + "&action=" + action + "&ck=" + Uri.EscapeDataString(ck));
         }
 
+        /// <summary>
+        /// The messages the WeChat stand-in received.
+        /// </summary>
+        public static string WeChatMessages()
+        {
+            return new WebClient { Encoding = Encoding.UTF8 }.DownloadString("http://127.0.0.1:8090/messages");
+        }
+
         public static string MD5Hash(string s)
         {
             return BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLower();
