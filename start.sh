@@ -2,7 +2,7 @@
 # Builds, starts the stand-ins in stubs/, then serves web/ on http://127.0.0.1:8080 (nginx -> mono-fastcgi-server4 on 127.0.0.1:9000).
 # The database data/app.db is created from db/schema.sql with db/example.sql when absent.
 # ./start.sh stop   stops it;   ./start.sh new   starts on a new database;
-# ./start.sh test   starts on a new database, runs the tests, stops.
+# ./start.sh test   starts on a new database, runs the tests (and the send dialog's in Chromium), stops.
 set -e
 cd "$(dirname "$0")"
 root=$(pwd)
@@ -17,6 +17,9 @@ stop
 [ "$1" = new ] || [ "$1" = test ] && rm -f data/app.db data/app.db-wal data/app.db-shm
 mkdir -p run/tmp data
 dotnet build altaTec.sln -v q -nologo
+# the send dialog's AES scripts, from npm's crypto-js
+[ -d node_modules/crypto-js ] || npm install --no-audit --no-fund
+for f in core cipher-core aes; do cp node_modules/crypto-js/$f.js web/Scripts/$f-min.js; done
 python3 stubs/iplocation.py 8089 > run/iplocation.out 2>&1 &
 echo $! > run/iplocation.pid
 python3 stubs/wechat.py 8090 > run/wechat.out 2>&1 &
@@ -31,6 +34,7 @@ for i in $(seq 60); do
         echo "serving http://127.0.0.1:8080/"
         [ "$1" = test ] || exit 0
         status=0; dotnet test tests/altaTec.Tests -nologo || status=$?
+        node tests/e2e/senddialog.js || status=1
         stop; exit $status
     fi
     sleep 1

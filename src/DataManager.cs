@@ -292,12 +292,18 @@ namespace altaTec
 
         public static string Decrypt(string s)
         {
+            byte[] data = FromHex(s);
+            return Encoding.UTF8.GetString(Cipher(false).TransformFinalBlock(data, 0, data.Length));
+        }
+
+        internal static byte[] FromHex(string s)
+        {
             byte[] data = new byte[s.Length / 2];
             for (int i = 0; i < data.Length; i++)
             {
                 data[i] = Convert.ToByte(s.Substring(i * 2, 2), 16);
             }
-            return Encoding.UTF8.GetString(Cipher(false).TransformFinalBlock(data, 0, data.Length));
+            return data;
         }
 
         private static string Hex(byte[] data)

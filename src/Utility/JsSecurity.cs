@@ -6,7 +6,7 @@ using System.Text;
 namespace altaTec.Utility
 {
     /// <summary>
-    /// 解密页面脚本（crypto-js的AES，CBC/Pkcs7，密钥和向量为设置JsAesKey的16个字符）加密的文本
+    /// 解密页面脚本（crypto-js的AES，CBC/Pkcs7，密钥和向量为设置JsAesKey的16个字符，密文为16进制）加密的文本
     /// </summary>
     public static class JsSecurity
     {
@@ -18,7 +18,7 @@ namespace altaTec.Utility
             }
             Aes aes = Aes.Create();
             aes.Key = aes.IV = Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["JsAesKey"]);
-            byte[] data = Convert.FromBase64String(s);
+            byte[] data = DataManager.FromHex(s);
             return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(data, 0, data.Length));
         }
     }

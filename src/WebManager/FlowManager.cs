@@ -147,19 +147,20 @@ namespace altaTec.WebManager
             else
             {
                 ExpressionRelation = new SendUIPage().FZLX(this, CurrentNodeID);
-                ExpressionNodeIDList = GetNextNodes(CurrentNodeID, recordId);
+                ExpressionNodeIDList = GetNextNodes(GetNodeProperty(CurrentNodeID, "XJJD"), recordId);
             }
             return ExpressionNodeIDList;
         }
 
         /// <summary>
-        /// 节点的下级节点（XJJD）中条件（TJ，记录标签替换后的SQL条件）成立的节点
+        /// 待转移的节点（如某节点的XJJD）中条件（TJ，记录标签替换后的SQL条件）成立的节点
         /// </summary>
-        public string GetNextNodes(string nodeId, string recordId)
+        /// <param name="nodeIds">待转移的节点，以逗号分隔</param>
+        public string GetNextNodes(string nodeIds, string recordId)
         {
             Init(recordId);
             string list = "";
-            foreach (string next in GetNodeProperty(nodeId, "XJJD").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string next in nodeIds.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string condition = GetNodeProperty(next, "TJ");
                 if (condition == "" || SysDataManager.ExecuteScalar("select case when " + instance.Tag.ReplaceExpression(condition, "") + " then 1 else 0 end").ToString() == "1")
@@ -257,10 +258,22 @@ namespace altaTec.WebManager
         }
 
         /// <summary>
-        /// 审批节点的发送，param为审批结果
+        /// 审批节点的发送，param为审批结果；没有给出接收人时为各节点设置的处理人
         /// </summary>
         public string ApproveSend2016(string userId, string action, string nodes, string users, string ccNodes, string ccUsers, string remark, string sms, string param)
         {
+            if (users == "")
+            {
+                foreach (string node in nodes.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string list = "";
+                    foreach (Item user in GetUsers("发送", recordId, FlowID, node))
+                    {
+                        list += (list == "" ? "" : ",") + user.Value;
+                    }
+                    users += (users == "" ? "" : ";") + list;
+                }
+            }
             return Send(userId, action, nodes, users, remark, sms, param);
         }
 

@@ -129,14 +129,14 @@ namespace altaTec.Tests
         }
 
         /// <summary>
-        /// What the send dialog's script gives with crypto-js: AES, key and IV the JsAesKey setting, base64.
+        /// What the send dialog's script gives with crypto-js: AES, key and IV the JsAesKey setting, hex.
         /// </summary>
         public static string EncryptForScript(string s)
         {
             Aes aes = Aes.Create();
             aes.Key = aes.IV = Encoding.UTF8.GetBytes(Setting("JsAesKey"));
             byte[] data = Encoding.UTF8.GetBytes(s);
-            return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length));
+            return BitConverter.ToString(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length)).Replace("-", "").ToLower();
         }
 
         /// <summary>
