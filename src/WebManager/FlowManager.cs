@@ -113,6 +113,17 @@ namespace altaTec.WebManager
         }
 
         /// <summary>
+        /// 取得记录，已取得时不再读取
+        /// </summary>
+        private void Load(string recordId)
+        {
+            if (recordId != this.recordId)
+            {
+                Init(recordId);
+            }
+        }
+
+        /// <summary>
         /// 流程实例描述：流程的描述模板（XT_LC.ms）替换记录的标签
         /// </summary>
         public string FlowInstanceDescription
@@ -158,7 +169,7 @@ namespace altaTec.WebManager
         /// <param name="nodeIds">待转移的节点，以逗号分隔</param>
         public string GetNextNodes(string nodeIds, string recordId)
         {
-            Init(recordId);
+            Load(recordId);
             string list = "";
             foreach (string next in nodeIds.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -201,7 +212,7 @@ namespace altaTec.WebManager
             }
             else
             {
-                Init(recordId);
+                Load(recordId);
                 ids = instance.Tag.ReplaceExpression(GetNodeProperty(nodeId, "CLR"), "");
             }
             foreach (string id in ids.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
@@ -313,6 +324,7 @@ namespace altaTec.WebManager
                 opinion["yj"] = remark;
             }
             string description = FlowInstanceDescription;
+            string userName = UserManager.GetUserCnName(SysDataManager, userId);
             if (dtTasks.Select("jdid=" + current + " and qtid=0").Length != 0)
             {
                 //会签节点还有人未处理
@@ -336,7 +348,7 @@ namespace altaTec.WebManager
                         continue;
                     }
                     string taskId = SysDataManager.GetNewID();
-                    dtTasks.Rows.Add(taskId, FlowID, node, recordId, now, receiver, userId, action, description, 0, receiver, FlowName, DataManager.GetSystemID(), 0, remark, GetNodeProperty(node, "JDMC"), name, UserManager.GetUserCnName(SysDataManager, userId));
+                    dtTasks.Rows.Add(taskId, FlowID, node, recordId, now, receiver, userId, action, description, 0, receiver, FlowName, DataManager.GetSystemID(), 0, remark, GetNodeProperty(node, "JDMC"), name, userName);
                     dtOpinions.Rows.Add(SysDataManager.GetNewID(), FlowID, description, GetNodeProperty(node, "JDMC"), node, recordId, receiver, name, now, "待处理", "0", "0", "0", "0", userId);
                     if (sms == "1")
                     {
