@@ -252,7 +252,7 @@ namespace altaTec.WebManager
             SysDataManager.Operator.Append(dtDone, "XT_TASKS_DONE");
             if (recordState != null)
             {
-                instance.BusinessDataManager.ExecuteNonQuery("update " + instance.Program.EditTableName + " set ZTZ=? where " + instance.Program.PrimaryKey + "=?", recordState, recordId);
+                SaveRecordState(recordId, recordState);
             }
         }
 
@@ -349,7 +349,7 @@ namespace altaTec.WebManager
                     }
                     string taskId = SysDataManager.GetNewID();
                     dtTasks.Rows.Add(taskId, FlowID, node, recordId, now, receiver, userId, action, description, 0, receiver, FlowName, DataManager.GetSystemID(), 0, remark, GetNodeProperty(node, "JDMC"), name, userName);
-                    dtOpinions.Rows.Add(SysDataManager.GetNewID(), FlowID, description, GetNodeProperty(node, "JDMC"), node, recordId, receiver, name, now, "待处理", "0", "0", "0", "0", userId);
+                    AddPendingOpinion(dtOpinions, description, GetNodeProperty(node, "JDMC"), node, recordId, receiver, name, now, "0", "0", "0", userId);
                     if (sms == "1")
                     {
                         instance.Messaging.WeChatSend(UserManager.GetUsersName(SysDataManager, receiver, "|"), GetTaskWeiChatContent(description, taskId, receiver), description, FlowName, taskId);
@@ -419,11 +419,19 @@ namespace altaTec.WebManager
         }
 
         /// <summary>
+        /// 业务记录的状态（ZTZ）
+        /// </summary>
+        private void SaveRecordState(string recordId, string stateValue)
+        {
+            instance.BusinessDataManager.ExecuteNonQuery("update " + instance.Program.EditTableName + " set ZTZ=? where " + instance.Program.PrimaryKey + "=?", stateValue, recordId);
+        }
+
+        /// <summary>
         /// 保存记录的状态，并记入流转日志
         /// </summary>
         public void RecordStateSave(string recordId, string stateValue, string stateDescription, string action)
         {
-            instance.BusinessDataManager.ExecuteNonQuery("update " + instance.Program.EditTableName + " set ZTZ=? where " + instance.Program.PrimaryKey + "=?", stateValue, recordId);
+            SaveRecordState(recordId, stateValue);
             SysDataManager.ExecuteNonQuery("insert into XT_LCRZ (ID,LCID,JDID,JDMC,JLID,LX,CZSJ,CZRID,BZ,JDID_D,ZT) values (?,?,?,?,?,?,getdate(),?,?,?,1)",
                 SysDataManager.GetNewID(), FlowID, CurrentNodeID, GetNodeProperty(CurrentNodeID, "JDMC"), recordId, action, instance.PopedomUserID, stateDescription, CurrentNodeID);
         }
@@ -445,7 +453,15 @@ namespace altaTec.WebManager
         /// </summary>
         public void AddNewApproval2(DataTable dt, string recordId, string fromUserId, string nodeId, string userId, string type, string nodeDescription, string pid, string hqid)
         {
-            dt.Rows.Add(SysDataManager.GetNewID(), FlowID, FlowInstance.Description, nodeDescription, nodeId, recordId, userId, GetUserCnName(SysDataManager, userId), DateTime.Now, "待处理", "0", type, pid, hqid, fromUserId);
+            AddPendingOpinion(dt, FlowInstance.Description, nodeDescription, nodeId, recordId, userId, GetUserCnName(SysDataManager, userId), DateTime.Now, type, pid, hqid, fromUserId);
+        }
+
+        /// <summary>
+        /// 增加用户待处理（zt=0）的审批意见行
+        /// </summary>
+        private void AddPendingOpinion(DataTable dt, string description, string nodeDescription, string nodeId, string recordId, string userId, string userName, DateTime now, string type, string pid, string hqid, string fromUserId)
+        {
+            dt.Rows.Add(SysDataManager.GetNewID(), FlowID, description, nodeDescription, nodeId, recordId, userId, userName, now, "待处理", "0", type, pid, hqid, fromUserId);
         }
 
         public string GetUserCnName(DataManager dm, string userId)
