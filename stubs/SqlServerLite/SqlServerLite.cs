@@ -211,8 +211,8 @@ namespace SqlServerLite
             sql = Regex.Replace(sql, @"dateadd\s*\(\s*ss\s*,\s*(-?\d+)\s*,\s*(getdate\s*\(\s*\)|[^(),]+)\s*\)", "datetime($2,'$1 seconds')", I);
             sql = Regex.Replace(sql, @"getdate\s*\(\s*\)", "datetime('now','localtime')", I);
             sql = Regex.Replace(sql, @"^(\s*)delete\s+(?!from\b)", "$1delete from ", I);
-            sql = Regex.Replace(sql, @"('[^']*')\s*\+", "$1 ||");
-            sql = Regex.Replace(sql, @"\+\s*('[^']*')", "|| $1");
+            // '…' + … and … + '…' join with ||; literals are read whole, so a + inside one stays
+            sql = Regex.Replace(sql, @"'[^']*'\s*\+|\+(?=\s*')|'[^']*'", x => x.Value.EndsWith("+") ? x.Value.TrimEnd('+') + "||" : x.Value);
             Match top = Regex.Match(sql, @"^(\s*select\s+)top\s+(\d+)\s+", I);
             if (top.Success)
             {

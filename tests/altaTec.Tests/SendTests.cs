@@ -88,11 +88,11 @@ namespace altaTec.Tests
             site.Login();
             string id = site.NewLeave("审批", 1);
             site.Send("10", id, "2", "1", "1");
-            string ck = Site.EncryptForScript("证件齐全;Must;YES;好;附件清楚;Need;NA;;");
+            string ck = Site.EncryptForScript("证件齐全;Must;YES;+1天;附件清楚;Need;NA;;");
             Assert.Equal("", site.Send("11", id, "3", "", "0", "同意", ck));
             Assert.Equal("同意", Site.Text("select spjg from XT_LCSL_SPYJ where jlid=? and jdid=2", id));
             object opinion = Site.Scalar("select id from XT_LCSL_SPYJ where jlid=? and jdid=2", id);
-            Assert.Equal("证件齐全,Must,YES,好," + opinion, Site.Text("select 项目||','||必须||','||结果||','||意见||','||yjid from xt_lcsl_ck where jlid=? and 项目='证件齐全'", id));
+            Assert.Equal("证件齐全,Must,YES,+1天," + opinion, Site.Text("select 项目||','||必须||','||结果||','||意见||','||yjid from xt_lcsl_ck where jlid=? and 项目='证件齐全'", id));
             Assert.Equal("2", Site.Text("select count(*) from xt_lcsl_ck where jlid=?", id));
         }
 
