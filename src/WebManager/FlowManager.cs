@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 
 namespace altaTec.WebManager
 {
@@ -174,7 +175,16 @@ namespace altaTec.WebManager
             foreach (string next in nodeIds.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string condition = GetNodeProperty(next, "TJ");
-                if (condition == "" || SysDataManager.ExecuteScalar("select case when " + instance.Tag.ReplaceExpression(condition, "") + " then 1 else 0 end").ToString() == "1")
+                bool holds = condition == "";
+                try
+                {
+                    holds = holds || SysDataManager.ExecuteScalar("select case when " + instance.Tag.ReplaceExpression(condition, "") + " then 1 else 0 end").ToString() == "1";
+                }
+                catch (DbException)
+                {
+                    //条件无法计算（如字段为空）时不成立
+                }
+                if (holds)
                 {
                     list += (list == "" ? "" : ",") + next;
                 }

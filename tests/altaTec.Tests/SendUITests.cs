@@ -24,6 +24,14 @@ namespace altaTec.Tests
         }
 
         [Fact]
+        public void ABranchConditionOnAnEmptyFieldDoesNotHold()
+        {
+            var site = new Site();
+            site.Login();
+            Assert.Equal("<script>alert('没有可操作的节点，请联系管理员查看流程自动分支条件！');parent.hideDialog();</script>", Dialog(site, "10", site.NewLeave("空", "")));
+        }
+
+        [Fact]
         public void TheMobileDialogRendersForAMobileSession()
         {
             var site = new Site();

@@ -140,13 +140,13 @@ namespace altaTec.Tests
         }
 
         /// <summary>
-        /// Saves a new leave form of menu 10 with so many days, entered in its flow at node 1.
+        /// Saves a new leave form of menu 10 with so many days (and attachments, path|path), entered in its flow at node 1.
         /// </summary>
-        public string NewLeave(string title, int days)
+        public string NewLeave(string title, object days, string files = "")
         {
             string id = NewId();
             SavePc("<root><p10 mid=\"\" flow=\"1.1\" originalpk=\"\" temppk=\"" + id + "\"><id></id><e1001>" + title + "</e1001><e1002>" + days
-                + "</e1002><e1003></e1003><e1004></e1004></p10></root>");
+                + "</e1002><e1003></e1003><e1004>" + files + "</e1004></p10></root>");
             return id;
         }
 
