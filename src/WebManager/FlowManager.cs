@@ -275,27 +275,35 @@ namespace altaTec.WebManager
         /// <returns>错误信息，成功时为""</returns>
         public string Send2016(string userId, string action, string nodes, string users, string ccNodes, string ccUsers, string remark, string sms, string param)
         {
-            return Send(userId, action, nodes, users, remark, sms, action);
+            return Send(userId, action, nodes, NodeUsers(action, nodes, users), remark, sms, action);
         }
 
         /// <summary>
-        /// 审批节点的发送，param为审批结果；没有给出接收人时为各节点设置的处理人
+        /// 审批节点的发送，param为审批结果
         /// </summary>
         public string ApproveSend2016(string userId, string action, string nodes, string users, string ccNodes, string ccUsers, string remark, string sms, string param)
+        {
+            return Send(userId, action, nodes, NodeUsers(action, nodes, users), remark, sms, param);
+        }
+
+        /// <summary>
+        /// 没有给出接收人时为各节点按动作的处理人（GetUsers）：发送时为节点设置的处理人，退回时为处理过该节点的人
+        /// </summary>
+        private string NodeUsers(string action, string nodes, string users)
         {
             if (users == "")
             {
                 foreach (string node in nodes.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     string list = "";
-                    foreach (Item user in GetUsers("发送", recordId, FlowID, node))
+                    foreach (Item user in GetUsers(action, recordId, FlowID, node))
                     {
                         list += (list == "" ? "" : ",") + user.Value;
                     }
                     users += (users == "" ? "" : ";") + list;
                 }
             }
-            return Send(userId, action, nodes, users, remark, sms, param);
+            return users;
         }
 
         private string Send(string userId, string action, string nodes, string users, string remark, string sms, string result)

@@ -43,6 +43,20 @@ namespace altaTec.Tests
         }
 
         [Fact]
+        public void AReturnFromAnApprovalNodeGoesToTheDrafter()
+        {
+            var clerk = new Site();
+            clerk.Login("clerk");
+            string id = clerk.NewLeave("两天", 2);
+            clerk.Send("10", id, "2", "1", "1");
+            var admin = new Site();
+            admin.Login();
+            Assert.Equal("", admin.Send("11", id, "1", "", "return", "拒绝"));
+            Assert.Equal("1:2:退回", Tasks(id));
+            Assert.Equal("1", Site.Text("select count(*) from XT_LCRZ where JLID=? and LX='退回' and JDID_D=1", id));
+        }
+
+        [Fact]
         public void AutoSendTakesTheBranchWhoseConditionHolds()
         {
             var site = new Site();

@@ -1,5 +1,5 @@
 // The send dialog in headless Chromium: the host page opens it, a node and a user are chosen,
-// a remark written, ok sends, and the record has moved on. Needs the running start (./start.sh).
+// a remark written, ok sends, and the record has moved on; then the approval form returns it. Needs the running start (./start.sh).
 const { chromium } = require('playwright-core');
 const assert = require('assert');
 
@@ -28,8 +28,15 @@ const root = 'http://127.0.0.1:8080/';
         await dialog.locator('input[type=button][value="发送"]').click();
         await page.locator('#result').filter({ hasText: '已发送' }).waitFor({ timeout: 10000 });
 
+        // at the approval node, a return through the approval form: 拒绝, 确定
+        await page.goto(root + 'senddialog.html?proid=11&recid=' + id + '&to=&action=return');
+        await dialog.locator('td[onclick="setflowresult(1)"]').click();
+        await dialog.locator('input[type=button][value="确定"]').click();
+        await page.locator('#result').filter({ hasText: '已发送' }).waitFor({ timeout: 10000 });
+
         const log = await (await page.request.get(root + 'flowlog.ashx?rid=' + id)).text();
         assert.ok(log.includes('<td>起草</td><td>发送</td><td>管理员</td><td>管理员</td><td>请审批</td>'), log);
+        assert.ok(log.includes('<td>部门审批</td><td>退回</td><td>管理员</td><td>管理员</td>'), log);
         console.log('send dialog in Chromium: ok');
     } finally {
         await browser.close();

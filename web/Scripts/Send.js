@@ -117,11 +117,11 @@ function ok(isqz) {
     send(nodes.join(','), users.join(';'), sendType == '退回' ? 'return' : '1', '', isqz);
 }
 
-// 审批
+// 审批；退回的对话框（sendType 退回）为退回
 function prok(isqz) {
     if (flowResult == '') {
         alert('请选择意见');
         return;
     }
-    send(str_nodesid, '', '0', flowResult, isqz);
+    send(str_nodesid, '', sendType == '退回' ? 'return' : '0', flowResult, isqz);
 }
