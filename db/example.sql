@@ -21,7 +21,10 @@ create table BG_QJD_MX (
   rq varchar(20) null,
   sm nvarchar(100) null
 );
-insert into XT_CX (id,bt,json,LJGJZD,bjb,zj,lbb) values (100,'请假单','"saveowner":1','','BG_QJD','id','BG_QJD');
+-- the list of program 100: a row for each attachment (md5:name|… in BG_QJD.fj, the file in XT_FILE_LOG) as name*/path/file.ext.tail
+create view BG_QJD_FJ as
+select q.id, f.file_name + '*' + f.file_full as fj from BG_QJD q join XT_FILE_LOG f on '|' + q.fj like '%|' + f.file_md5 + ':%';
+insert into XT_CX (id,bt,json,LJGJZD,bjb,zj,lbb) values (100,'请假单','"saveowner":1','','BG_QJD','id','BG_QJD_FJ');
 insert into XT_CX (id,bt,json,LJGJZD,bjb,zj,lbb) values (101,'请假明细','','','BG_QJD_MX','id','BG_QJD_MX');
 insert into XT_CX_KJ (cxid,kjid,xh,kjlx,dyzd,sx,qzzdlx,KJMS) values (100,1001,1,'10','BG_QJD.bt','','1','标题');
 insert into XT_CX_KJ (cxid,kjid,xh,kjlx,dyzd,sx,qzzdlx,KJMS) values (100,1002,2,'20','BG_QJD.qjts','','2','天数');
@@ -40,6 +43,9 @@ insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,TJ,CLR) values (1,1,'起
 insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,TJ,CLR) values (1,2,'部门审批','4','3','1','0','<#qjts#> <= 3','1');
 insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,TJ,CLR) values (1,4,'领导审批','1','3','1','0','<#qjts#> > 3','1,2');
 insert into XT_LCJD (lcid,jdid,JDMC,JDLB,XJJD,SJJD,FZLX,TJ,CLR) values (1,3,'结束','9','','2,4','0','','');
--- two leave forms with attachments (files under web/app_files/example), for packing from the list
-insert into BG_QJD (id,bt,qjts,fj) values (1,'示例一',3,'请假说明*/app_files/example/请假说明.txt.0001|日程*/app_files/example/日程.txt.0002');
-insert into BG_QJD (id,bt,qjts,fj) values (2,'示例二',1,'证明*/app_files/example/证明.txt.0003');
+-- two leave forms with attachments (files under web/app_files/example) as the edit page stores them, for packing from the list
+insert into BG_QJD (id,bt,qjts,fj) values (1,'示例一',3,'0001:请假说明.txt|0002:日程.txt');
+insert into BG_QJD (id,bt,qjts,fj) values (2,'示例二',1,'0003:证明.txt');
+insert into XT_FILE_LOG (file_md5,file_path,file_name,file_full) values ('0001','/app_files/example','请假说明.txt','/app_files/example/请假说明.txt.0001');
+insert into XT_FILE_LOG (file_md5,file_path,file_name,file_full) values ('0002','/app_files/example','日程.txt','/app_files/example/日程.txt.0002');
+insert into XT_FILE_LOG (file_md5,file_path,file_name,file_full) values ('0003','/app_files/example','证明.txt','/app_files/example/证明.txt.0003');

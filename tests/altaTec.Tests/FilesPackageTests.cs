@@ -9,11 +9,13 @@ namespace altaTec.Tests
     public class FilesPackageTests
     {
         [Fact]
-        public void TheAttachmentsOfTwoRecordsArePackedIntoOneZip()
+        public void TheAttachmentsOfTwoSavedRecordsArePackedIntoOneZip()
         {
             var site = new Site();
             site.Login();
-            string address = site.Get("filespackage.ashx?menu=10&ids=1,2");
+            string first = site.NewLeave("附件", 1, "/app_files/example/请假说明.txt.0001|/app_files/example/日程.txt.0002");
+            string second = site.NewLeave("附件", 1, "/app_files/example/证明.txt.0003");
+            string address = site.Get("filespackage.ashx?menu=10&ids=" + first + "," + second);
             Assert.Matches("^temp/[0-9a-f]{32}/请假说明等3个文件.zip$", address);
             string[] parts = address.Split('/');
             byte[] zip = site.GetBytes(string.Join("/", parts.Select(Uri.EscapeDataString)));
