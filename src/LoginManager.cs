@@ -27,7 +27,7 @@ namespace altaTec
         /// <returns></returns>
         public static bool VerifyUser(string token, string uid)
         {
-            return DataManager.UrlDecode(token).Split(',')[0] == uid;
+            return DataManager.Decrypt(token).Split(',')[0] == uid;
         }
 
         /// <summary>
@@ -138,6 +138,7 @@ namespace altaTec
             if (userName == "" || password == "")
             {
                 isSuccess = false;
+                dm.CloseConnection();
                 return isSuccess;
             }
 
@@ -346,7 +347,7 @@ namespace altaTec
         {
             get
             {
-                string UserAgent = context.Request.UserAgent.ToLower();
+                string UserAgent = (context.Request.UserAgent ?? "").ToLower();
 
                 if ((UserAgent.IndexOf("android") != -1) || (UserAgent.IndexOf("iphone") != -1) || (UserAgent.IndexOf("ipad") != -1))
                 {
@@ -395,8 +396,13 @@ namespace altaTec
                 if (tokenIp == 0)
                 {
                     string ip = context.Request.ServerVariables.Get("Remote_Addr").ToString();
-                    string[] ips = ip.Split('.');
-                    return double.Parse(ips[0]) * 256.0 * 256.0 * 256.0 + double.Parse(ips[1]) * 256.0 * 256.0 + double.Parse(ips[2]) * 256 + double.Parse(ips[3]);
+                    //IPv4为a*256^3+b*256^2+c*256+d，IPv6同样按字节计算
+                    double dIp = 0;
+                    foreach (byte b in System.Net.IPAddress.Parse(ip).GetAddressBytes())
+                    {
+                        dIp = dIp * 256.0 + b;
+                    }
+                    return dIp;
                 }
                 else
                 {

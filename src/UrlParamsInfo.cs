@@ -1,4 +1,7 @@
 using System;
+using System.Configuration;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace altaTec
 {
@@ -28,10 +31,16 @@ namespace altaTec
         /// 获取参数的实例化
         /// </summary>
         /// <param name="token">URL编码的String</param>
-        /// <returns></returns>
+        /// <returns>本系统7天内签发的Token时为true</returns>
         public bool GetParamsInfo(string token)
         {
             string[] tokenInfo = DataManager.UrlDecode(token).Split(',');
+            DateTime time;
+            if (tokenInfo.Length != 4 || tokenInfo[3] != Sign(tokenInfo[0] + "," + tokenInfo[1] + "," + tokenInfo[2])
+                || !DateTime.TryParse(tokenInfo[2], out time) || DateTime.Now.Subtract(time).TotalDays > 7)
+            {
+                return false;
+            }
             this.MenuID = tokenInfo[0];
             this.UserID = tokenInfo[1];
             return true;
@@ -45,7 +54,19 @@ namespace altaTec
         /// <returns></returns>
         public static string GetToken(string menuId, string userId)
         {
-            return DataManager.UrlEncode(menuId + "," + userId + "," + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            string info = menuId + "," + userId + "," + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            return DataManager.UrlEncode(info + "," + Sign(info));
+        }
+
+        /// <summary>
+        /// 以EncryptKey签名（HMAC-SHA256）
+        /// </summary>
+        private static string Sign(string info)
+        {
+            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["EncryptKey"])))
+            {
+                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(info))).Replace("-", "");
+            }
         }
 
 

@@ -3,7 +3,8 @@ using System.Web;
 using System.Web.SessionState;
 using altaTec;
 
-// menu: the token of that menu for the logged-in user; token: the menu and user it holds.
+// menu: the token of that menu for the logged-in user; token: the menu and user it holds
+// (token refused unless this site gave it within 7 days).
 public class UrlTokenHandler : IHttpHandler, IRequiresSessionState
 {
     public bool IsReusable { get { return false; } }
@@ -23,7 +24,6 @@ public class UrlTokenHandler : IHttpHandler, IRequiresSessionState
             return;
         }
         UrlParamsInfo info = new UrlParamsInfo();
-        info.GetParamsInfo(token);
-        context.Response.Write(info.MenuID + "," + info.UserID);
+        context.Response.Write(info.GetParamsInfo(token) ? info.MenuID + "," + info.UserID : "token refused");
     }
 }

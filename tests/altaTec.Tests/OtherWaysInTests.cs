@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace altaTec.Tests
@@ -65,6 +67,12 @@ namespace altaTec.Tests
             Assert.Equal("token refused", new Site().Post("login.ashx", "token", Site.Encrypt("2," + (days - 8).ToString("0.0") + ",2130706433", key)));
             Assert.Equal("token refused", new Site().Post("login.ashx", "token", Site.Encrypt("2," + days.ToString("0.0") + ",2130706434", key)));
             Assert.Equal("token refused", new Site().Post("login.ashx", "token", "0badc0de"));
+
+            var v6 = new Site(clientIp: "::1");
+            v6.Login("clerk");
+            token = v6.Get("login.ashx?action=gettoken");
+            Assert.Equal("ok", new Site(clientIp: "::1").Post("login.ashx", "token", token));
+            Assert.Equal("token refused", new Site().Post("login.ashx", "token", token));
         }
 
         [Fact]
@@ -101,6 +109,12 @@ namespace altaTec.Tests
             site.Login("clerk");
             string token = site.Get("urltoken.ashx?menu=55");
             Assert.Equal("55,2", site.Get("urltoken.ashx?token=" + Uri.EscapeDataString(token)));
+
+            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            Assert.Equal("token refused", site.Get("urltoken.ashx?token=" + Uri.EscapeDataString("55,1," + now)));
+            string old = "55,2," + DateTime.Now.AddDays(-8).ToString("yyyy-MM-dd HH:mm:ss");
+            byte[] sign = new HMACSHA256(Encoding.UTF8.GetBytes(Site.Setting("EncryptKey"))).ComputeHash(Encoding.UTF8.GetBytes(old));
+            Assert.Equal("token refused", site.Get("urltoken.ashx?token=" + Uri.EscapeDataString(old + "," + BitConverter.ToString(sign).Replace("-", ""))));
         }
     }
 }

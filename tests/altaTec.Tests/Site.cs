@@ -24,10 +24,14 @@ namespace altaTec.Tests
         public readonly CookieContainer Cookies = new CookieContainer();
         private readonly HttpClient client;
 
-        public Site(string userAgent = "Mozilla/5.0 (X11; Linux x86_64)")
+        public Site(string userAgent = "Mozilla/5.0 (X11; Linux x86_64)", string clientIp = null)
         {
             client = new HttpClient(new HttpClientHandler { CookieContainer = Cookies });
             client.DefaultRequestHeaders.Add("User-Agent", userAgent);
+            if (clientIp != null)
+            {
+                client.DefaultRequestHeaders.Add("X-Forwarded-For", clientIp);
+            }
         }
 
         public string Post(string path, params string[] nameValues)
