@@ -26,12 +26,11 @@ namespace altaTec.Address
             try
             {
                 HttpWebRequest http = (HttpWebRequest)WebRequest.Create(url);
-                HttpWebResponse httpWebResponse = (HttpWebResponse)http.GetResponse();
-                Stream s = httpWebResponse.GetResponseStream();
-                StreamReader sr = new StreamReader(s, Encoding.GetEncoding("utf-8"));
-                result = sr.ReadToEnd();
-                sr.Close();
-                httpWebResponse.Close();
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)http.GetResponse())
+                using (StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.GetEncoding("utf-8")))
+                {
+                    result = sr.ReadToEnd();
+                }
 
                 x = GetJsonValue(result, "\"x\":\"");
                 y = GetJsonValue(result, "\"y\":\"");
@@ -67,18 +66,26 @@ namespace altaTec.Address
         /// <returns></returns>
         public static bool IsNumeric(string value)
         {
-            return Regex.IsMatch(value, @"^[+-]?\d*[.]?\d*$");
+            return Regex.IsMatch(value, @"^[+-]?(\d+[.]?\d*|[.]\d+)$");
         }
 
         private static string GetJsonValue(string json, string name)
         {
-
+            //没有此项时为""
+            if (json.IndexOf(name) == -1)
+            {
+                return "";
+            }
             int index = json.IndexOf(name) + name.Length;
 
             return json.Substring(index, json.IndexOf("\"", index) - index);
         }
         private static string GetJsonValue(string json, string name, string end)
         {
+            if (json.IndexOf(name) == -1)
+            {
+                return "";
+            }
             int index = json.IndexOf(name) + name.Length;
 
             return json.Substring(index, json.IndexOf(end, index) - index);
