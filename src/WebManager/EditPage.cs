@@ -395,7 +395,9 @@ namespace altaTec.WebManager
                             {
                                 fieldName = xnodes[j].Name;
                                 fieldValue = xnodes[j].InnerText;
-                                if (fieldName != primaryKey && fieldName != sqlstr && fieldValue != "******")
+                                //明细栏位同样按字段权限保存
+                                drows = program.EditElements.Select("dyzd='" + tableName + "." + fieldName + "'");
+                                if (fieldName != primaryKey && fieldName != sqlstr && fieldValue != "******" && (drows.Length == 0 || inst.FieldPopedom.PERMISSION_WRITE(fieldName, drows[0]["kjid"].ToString())))
                                 {
                                     if (fieldValue == "")
                                     {
@@ -497,8 +499,8 @@ namespace altaTec.WebManager
                 DataRow errDr = errDt.NewRow();
                 errDr["id"] = dataManager.GetNewID();
                 errDr["funCode"] = 1;
-                errDr["optUserId"] = context.Session["userid"].ToString();
-                errDr["optUserCnName"] = context.Session["usercnname"].ToString();
+                errDr["optUserId"] = context.Session["userid"] ?? DBNull.Value;
+                errDr["optUserCnName"] = context.Session["usercnname"] ?? DBNull.Value;
                 errDr["optTime"] = DateTime.Now;
                 errDr["xml"] = RecordId;
                 errDr["errDesc"] = ex.Message;
@@ -551,6 +553,12 @@ namespace altaTec.WebManager
             string res = "";
             foreach (string sss in s.Split('|'))
             {
+                //已保存的附件（md5:文件名）不变
+                if (!sss.Contains("/"))
+                {
+                    res += (res == "" ? "" : "|") + sss;
+                    continue;
+                }
                 int p = sss.LastIndexOf(".");
                 string file_type = sss.Substring(p + 1);
                 string lj = sss.Substring(0, p);
@@ -584,7 +592,13 @@ namespace altaTec.WebManager
         public string CheckStringLength()
         {
             string res = "";
-            DataTable dt = new DataManager().ExecuteReader("select * from "+curr_name+" where 1=2").GetSchemaTable();
+            DataManager dm = new DataManager();
+            DataTable dt;
+            using (IDataReader reader = dm.ExecuteReader("select * from " + curr_name + " where 1=2"))
+            {
+                dt = reader.GetSchemaTable();
+            }
+            dm.CloseConnection();
             string fieldName;
             int len;
             string providerType;
@@ -601,7 +615,7 @@ namespace altaTec.WebManager
                     kk = 1;
                     foreach (DataRow dr2 in curr_dt.Rows)
                     {
-                        if (curr_dt.Columns.Contains(fieldName))
+                        if (dr2.RowState != DataRowState.Deleted && curr_dt.Columns.Contains(fieldName))
                         {
                             s = dr2[fieldName].ToString();
                             if (providerType == "200")

@@ -402,7 +402,9 @@ namespace altaTec.WebManager
                             {
                                 fieldName = xnl2[k].Name;
                                 value = xnl2[k].InnerText;
-                                if (fieldName != detailKey && fieldName != foreignKey && value != "******")
+                                //明细栏位同样按字段权限保存
+                                drs = pm.EditElements.Select("dyzd='" + detailTable + "." + fieldName + "'");
+                                if (fieldName != detailKey && fieldName != foreignKey && value != "******" && (drs.Length == 0 || inst.FieldPopedom.PERMISSION_WRITE(fieldName, drs[0]["kjid"].ToString())))
                                 {
                                     if (value == "")
                                     {
@@ -516,8 +518,8 @@ namespace altaTec.WebManager
                 DataRow errDr = errDt.NewRow();
                 errDr["id"] = dataManager.GetNewID();
                 errDr["funCode"] = 1;
-                errDr["optUserId"] = context.Session["userid"].ToString();
-                errDr["optUserCnName"] = context.Session["usercnname"].ToString();
+                errDr["optUserId"] = context.Session["userid"] ?? DBNull.Value;
+                errDr["optUserCnName"] = context.Session["usercnname"] ?? DBNull.Value;
                 errDr["optTime"] = DateTime.Now;
                 errDr["xml"] = recordID;
                 errDr["errDesc"] = ex.Message;
@@ -558,7 +560,10 @@ namespace altaTec.WebManager
                 {
                     foreach (DataRow dr in dt.Rows)
                     {
-                        dr[dc.ColumnName] = "n";
+                        if (dr.RowState != DataRowState.Deleted)
+                        {
+                            dr[dc.ColumnName] = "n";
+                        }
                     }
                     dm.BeginTrans();
                     hasErr = false;
@@ -589,6 +594,7 @@ namespace altaTec.WebManager
                     }
                 }
             }
+            dm.CloseConnection();
             return retStr;
         }
 
@@ -607,6 +613,12 @@ namespace altaTec.WebManager
 
             foreach (string file in s.Split('|'))
             {
+                //已保存的附件（md5:文件名）不变
+                if (!file.Contains("/"))
+                {
+                    retStr += (retStr == "" ? "" : "|") + file;
+                    continue;
+                }
                 //20150213
                 int p = file.LastIndexOf(".");
                 md5Str = file.Substring(p + 1);

@@ -94,7 +94,7 @@ namespace altaTec.WebManager
                     {
                         j = justName.LastIndexOf(".");
                         justName = justName.Substring(0, j);
-                        retFile = justName + (n == 0 ? "" : ("等" + n.ToString() + "个文件"));
+                        retFile = justName + (n == 1 ? "" : ("等" + n.ToString() + "个文件"));
                     }
                     fileName = context.Server.MapPath(wwwroot + fileName);
                     justName = tempPath + "\\" + guid + "\\" + justName + "(" + (i + 1).ToString() + ")" + extName;

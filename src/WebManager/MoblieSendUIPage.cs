@@ -278,7 +278,7 @@ namespace altaTec.WebManager
                 
                 sb.Append("<div style='position:fixed; bottom:0; background:#aaaaaa; width:100%;height:auto;'>");
                 if (isNodeType4) {
-                    sb.Append("<input type='button' value='确定' onclick='prok(" + remark2CodeAttr + ");'> <input id='butClose' type='button' value='取消'class=butn2 onclick='parent.hideDialog();'> <input type='button' value='日志'  onclick=\"OpenFlowLog('" + flowId + "','" + currNodeId + "','" + recordId + "');\">");
+                    sb.Append("<input type='button' value='确定' onclick='prok(" + remark2CodeAttr + ");'> <input id='butClose' type='button' value='取消'class=butn2 onclick='parent.hideDialog();'> <input type='button' value='日志'  onclick=\"OpenFlowLog('" + flowId + "','" + currNodeId + "','" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(recordId)) + "');\">");
                     sb.Append("");
                 
                 }else{
@@ -290,13 +290,13 @@ namespace altaTec.WebManager
                 sb.Append("</html>");
                 sb.Append("<script type='text/javascript'>");                
                 sb.Append("var wwwroot='"+wwwroot+"';");
-                sb.Append("var programId='"+ menuId+"';");
+                sb.Append("var programId='" + HttpUtility.JavaScriptStringEncode(menuId) + "';");
                 sb.Append("var expression='" + str_expression + "';");
                 sb.Append("str_nodesid='" + str_nodesid + "';");
                 sb.Append("str_flzd='" + flzd + "';");
                 sb.Append("var sendType='" + status + "';");
                 sb.Append("var currNodeId='" + currNodeId + "';");
-                sb.Append("var recordId='"+ recordId +"';");
+                sb.Append("var recordId='" + HttpUtility.JavaScriptStringEncode(recordId) + "';");
                 sb.Append("var toNodeId='';var IsNodeType4='" + isNodeType4 + "';");
                
                  

@@ -251,7 +251,7 @@ namespace altaTec.WebManager
                 catch (Exception ex)
                 {
                     dataManager.RollbackTrans();
-                    result = ex.Message;
+                    result = result + (recordIdList.Length == 1 ? "" : "第" + (i + 1).ToString() + "记录：") + ex.Message;
                     if (superman == "1")
                     {
                         result = result + " " + ex.StackTrace;
@@ -357,7 +357,7 @@ namespace altaTec.WebManager
                 catch (Exception ex)
                 {
                     dataManager.RollbackTrans();
-                    result = ex.Message;
+                    result = result + (recordIdList.Length == 1 ? "" : "第" + (i + 1).ToString() + "记录：") + ex.Message;
                     if (superman == "1")
                     {
                         result = result + " " + ex.StackTrace;

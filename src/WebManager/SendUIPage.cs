@@ -143,7 +143,7 @@ namespace altaTec.WebManager
                 strHtml.Append("<tr><td align='right'>");
                 strHtml.Append("<input type='button' value='确定' style='width:4rem;height:2rem;' onclick='prok(" + isqz + ");'>");
                 strHtml.Append(" <input id='butClose' type='button' style='width:4rem;height:2rem;' value='取消' onclick='parent.hideDialog();'> ");
-                strHtml.Append("<input style='width:4rem;height:2rem;' type='button' value='日志'  onclick=\"OpenFlowLog('" + flowId + "','" + currNodeId + "','" + recordId + "');\">");
+                strHtml.Append("<input style='width:4rem;height:2rem;' type='button' value='日志'  onclick=\"OpenFlowLog('" + flowId + "','" + currNodeId + "','" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(recordId)) + "');\">");
                 strHtml.Append("</td></tr>");
                 strHtml.Append("</table>");
             }
@@ -179,6 +179,10 @@ namespace altaTec.WebManager
                             nextNode = nextNode.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)[0];
 
                             expressionRelation = FZLX(flowManager, nextNode);
+                        }
+                        else
+                        {
+                            autoUsers = null;
                         }
                     }
                 }
@@ -293,7 +297,7 @@ namespace altaTec.WebManager
                 }
                 strHtml.Append("<input type='button' value='" + (currNodeAction == "发送" ? senddesc : currNodeAction) + "'  style='width:4rem;height:2rem;' onclick='ok(" + isqz + ");'>");
                 strHtml.Append(" <input id='butClose' type='button' value='取消' style='width:4rem;height:2rem;'  onclick='parent.hideDialog();'> ");
-                strHtml.Append("<input type='button' value='日志' style='width:4rem;height:2rem;' onclick=\"OpenFlowLog('" + flowId + "','" + currNodeId + "','" + recordId + "');\"></td>");
+                strHtml.Append("<input type='button' value='日志' style='width:4rem;height:2rem;' onclick=\"OpenFlowLog('" + flowId + "','" + currNodeId + "','" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(recordId)) + "');\"></td>");
                 strHtml.Append("</tr>");
                 strHtml.Append("</table>");
 
@@ -305,18 +309,18 @@ namespace altaTec.WebManager
             }
             strHtml.Append("<script type='text/javascript'>");
             strHtml.Append("var wwwroot='" + wwwroot + "';");
-            strHtml.Append("var programId='" + programId + "';");
+            strHtml.Append("var programId='" + HttpUtility.JavaScriptStringEncode(programId) + "';");
             strHtml.Append("var expression='" + expression + "';");
             strHtml.Append("str_nodesid='" + strNodesId + "';");
             strHtml.Append("str_flzd='" + funcNode + "';");
             strHtml.Append("var sendType='" + currNodeAction + "';");
             strHtml.Append("var currNodeId='" + currNodeId + "';");
-            strHtml.Append("var recordId='" + recordIds + "';");
-            strHtml.Append("var toNodeId='" + toNodeId + "';var IsNodeType4='" + isAudit.ToString() + "';");
+            strHtml.Append("var recordId='" + HttpUtility.JavaScriptStringEncode(recordIds) + "';");
+            strHtml.Append("var toNodeId='" + HttpUtility.JavaScriptStringEncode(toNodeId) + "';var IsNodeType4='" + isAudit.ToString() + "';");
             strHtml.Append("var skipNodes='" + skipNodes + "';");
             strHtml.Append("</script>");
             strHtml.Append("<script type='text/javascript' src='Scripts/Send.js?2019002'></script>");
-            strHtml.Append("<script type='text/javascript' src='" + wwwroot + "/App_Web/Programs/" + programId + "/send.js?" + random + "'></script>");
+            strHtml.Append("<script type='text/javascript' src='" + wwwroot + "/App_Web/Programs/" + HttpUtility.UrlEncode(programId) + "/send.js?" + random + "'></script>");
             strHtml.Append("</body>");
             strHtml.Append("</html>");
             context.Response.Write(strHtml.ToString());
@@ -389,7 +393,7 @@ namespace altaTec.WebManager
             for (int i = 0; i <= 10; i++)
             {
                 tempNodeId = flowManager.GetNextNodes(nextNodeId, recordId);
-                if (tempNodeId.Contains(","))
+                if (tempNodeId.Contains(",") || tempNodeId == "")
                 {
                     lastNodeId = tempNodeId;
                     break;
@@ -407,6 +411,11 @@ namespace altaTec.WebManager
                     skipNodes += (skipNodes == "" ? "" : ",") + tempNodeId;
                     nextNodeId = flowManager.GetNodeProperty(tempNodeId, "XJJD");
                 }
+            }
+            //没有可停留的节点时不跳过
+            if (lastNodeId == "")
+            {
+                skipNodes = "";
             }
 
             return roleOrUser;

@@ -69,7 +69,7 @@ namespace altaTec.WebManager
             {
                 if (bt == "2")
                 {
-                    drs = ttt.Select("qtid='0' and jsrid=" + UserId + " and lcid=" + flowId + " and jdid=" + nodeId);
+                    drs = ttt.Select("qtid='0' and jsrid=" + UserId + " and lcid=" + long.Parse(flowId) + " and jdid=" + long.Parse(nodeId));
                     k2 = drs.Length;
                     if (k2 == 0)
                     {
@@ -86,7 +86,7 @@ namespace altaTec.WebManager
                 else
                 {
                     //待处理标记
-                    drs = ttt.Select("qtid='0' and lcid=" + flowId + " and jdid=" + nodeId);
+                    drs = ttt.Select("qtid='0' and lcid=" + long.Parse(flowId) + " and jdid=" + long.Parse(nodeId));
                     k2 = drs.Length;
                     if (k2 == 0)
                     {
@@ -121,7 +121,7 @@ namespace altaTec.WebManager
             string scr;
 
             string hqid = "";
-            drs = ttt2.Select("jd1="+nodeId+" and ryid="+UserId+" and nt=0");
+            drs = ttt2.Select("jd1=" + long.Parse(nodeId) + " and ryid="+UserId+" and nt=0");
             if(drs.Length!=0)
             {
                 hqid = drs[0]["hqid"].ToString();
@@ -176,9 +176,9 @@ namespace altaTec.WebManager
             ss += "03:" + sw.ElapsedMilliseconds.ToString() + "; ";
             string pid2 = "";
 
-            drs = ttt2.Select("nt="+endorseNodeType+" and jd1=" + nodeId + " and lx=1 and fromid=" + hqid + " and pc=" + batch, "cx asc");
+            drs = ttt2.Select("nt=" + long.Parse(endorseNodeType) + " and jd1=" + long.Parse(nodeId) + " and lx=1 and fromid=" + hqid + " and pc=" + batch, "cx asc");
             int jj = drs.Length;
-            drs2 = ttt3.Select("zt=0 and pid=0 and hqid=0 and jdid=" + instance.Flow.CurrentNodeID + " and fsrid=" + UserId);
+            drs2 = ttt3.Select("zt=0 and pid=0 and hqid=0 and jdid=" + long.Parse(instance.Flow.CurrentNodeID) + " and fsrid=" + UserId);
             if (drs2.Length != 0)
             {
                 pid2 = drs2[0]["id"].ToString();
@@ -200,7 +200,6 @@ namespace altaTec.WebManager
                     ryid = drs[k]["ryid"].ToString();
                     uuid = dm.GetNewID();
                     s = remark;
-                    s = s.Replace("'", "''");
                     scr = "";
                     if (endorseNodeType == "1")
                     {
@@ -310,7 +309,7 @@ namespace altaTec.WebManager
             DataRow drl = dtl.NewRow();
             drl["ID"] = instance.GetNewID();
             drl["CXMC"] = instance.Flow.FlowInstanceDescription;
-            object ooo = dm.ExecuteScalar("select max(czsj) from XT_LCRZ where jlid=? and jdid_d=" + instance.Flow.CurrentNodeID, recordId);
+            object ooo = dm.ExecuteScalar("select max(czsj) from XT_LCRZ where jlid=? and jdid_d=?", recordId, instance.Flow.CurrentNodeID);
             if (ooo != null && ooo.ToString() != "")
             {
                 drl["jssj"] = ooo.ToString();

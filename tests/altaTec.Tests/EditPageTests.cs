@@ -8,11 +8,11 @@ namespace altaTec.Tests
         /// <summary>
         /// The leave form of menu 10 as the pc page sends it, with its detail rows.
         /// </summary>
-        private static string Document(string recordId, string tempId, string flow, string title, string days, string rows)
+        private static string Document(string recordId, string tempId, string flow, string title, string days, string rows, string files = null)
         {
             string filter = Site.Encrypt("zbid=" + (recordId == "" ? tempId : recordId), Site.Setting("EncryptKey"));
             return "<root><p10 mid=\"\" flow=\"" + flow + "\" originalpk=\"" + recordId + "\" temppk=\"" + tempId + "\"><id>" + recordId + "</id>"
-                + "<e1001>" + title + "</e1001><e1002>" + days + "</e1002><e1003>事假,病假$2</e1003><e1004>/app_files/2026/report.pdf.md5" + tempId + recordId + "</e1004></p10>"
+                + "<e1001>" + title + "</e1001><e1002>" + days + "</e1002><e1003>事假,病假$2</e1003><e1004>" + (files ?? "/app_files/2026/report.pdf.md5" + tempId + recordId) + "</e1004></p10>"
                 + "<p101 c=\"" + filter + "\">" + rows + "</p101></root>";
         }
 
@@ -37,8 +37,10 @@ namespace altaTec.Tests
 
             object kept = Site.Scalar("select id from BG_QJD_MX where zbid=? and sm='一'", id);
             rows = "<r id=\"" + kept + "\"><rq>2026-12-01</rq><sm>改</sm></r><r id=\"\"><rq>2026-12-03</rq><sm>三</sm></r>";
-            Assert.Equal(id, site.SavePc(Document(id, "", "", "请假两天", "2", rows)));
+            string files = "md5" + id + ":report.pdf|/app_files/2026/more.pdf.md5" + id + "b";
+            Assert.Equal(id, site.SavePc(Document(id, "", "", "请假两天", "2", rows, files)));
             Assert.Equal("2", Site.Text("select qjts from BG_QJD where id=?", id));
+            Assert.Equal("md5" + id + ":report.pdf|md5" + id + "b:more.pdf", Site.Scalar("select fj from BG_QJD where id=?", id));
             Assert.Equal("改", Site.Scalar("select sm from BG_QJD_MX where id=?", kept));
             Assert.Equal(0L, Count("BG_QJD_MX", "zbid=? and sm='二'", id));
             Assert.Equal(1L, Count("BG_QJD_MX", "zbid=? and sm='三'", id));
@@ -89,12 +91,15 @@ namespace altaTec.Tests
             clerk.Login("clerk");
             string id = Site.NewId();
             clerk.SavePc(Document("", id, "", "权限", "3", ""));
-            Site.Scalar("insert into XT_ZDQX (kjid,ryid) values (1002,2)");
+            Site.Scalar("insert into XT_ZDQX (kjid,ryid) values (1002,2),(1012,2)");
             Site.Scalar("update XT_CX_KJ set sx='allowsave=1' where kjid=1002");
+            Site.Scalar("insert into XT_CX_KJ (cxid,kjid,xh,kjlx,dyzd,sx,qzzdlx,KJMS) values (101,1012,2,'10','BG_QJD_MX.sm','','1','说明')");
             try
             {
-                clerk.SavePc(Document(id, "", "", "权限", "5", ""));
+                clerk.SavePc(Document(id, "", "", "权限", "5", "<r id=\"\"><rq>2026-12-01</rq><sm>不可写</sm></r>"));
                 Assert.Equal("3", Site.Text("select qjts from BG_QJD where id=?", id));
+                Assert.Equal("2026-12-01", Site.Scalar("select rq from BG_QJD_MX where zbid=?", id));
+                Assert.Equal(DBNull.Value, Site.Scalar("select sm from BG_QJD_MX where zbid=?", id));
                 clerk.SavePc(Document(id, "", "1.1", "权限", "5", ""));
                 Assert.Equal("5", Site.Text("select qjts from BG_QJD where id=?", id));
             }
@@ -102,6 +107,7 @@ namespace altaTec.Tests
             {
                 Site.Scalar("delete from XT_ZDQX");
                 Site.Scalar("update XT_CX_KJ set sx='' where kjid=1002");
+                Site.Scalar("delete from XT_CX_KJ where kjid=1012");
             }
         }
 
@@ -139,6 +145,11 @@ namespace altaTec.Tests
             Assert.Contains("qjts Column.  Expected type is Int32.(4)", site.SavePc(Document("", id, "", "天数", "x", "")));
             Assert.Equal(0L, Count("BG_QJD", "id=?", id));
             Assert.Equal(1L, Count("XT_ERRORLOG", "funCode=1 and errDesc='key error:script!'"));
+
+            site.SavePc(Document("", id, "", "明细", "1", "<r id=\"\"><rq>2026-12-01</rq><sm>一</sm></r><r id=\"\"><rq>2026-12-02</rq><sm>二</sm></r>"));
+            object kept = Site.Scalar("select id from BG_QJD_MX where zbid=? and sm='一'", id);
+            Assert.StartsWith("[sm](5)", site.SavePc(Document(id, "", "", "明细", "1", "<r id=\"" + kept + "\"><rq>2026-12-01</rq><sm>" + new string('长', 101) + "</sm></r>")));
+            Assert.Equal(2L, Count("BG_QJD_MX", "zbid=?", id));
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace altaTec.Tests
             var site = new Site();
             site.Login();
             Assert.Equal("", site.Get("filespackage.ashx?menu=10&ids=" + Uri.EscapeDataString("999999,1') or ('1'='1")));
-            Assert.Matches("^temp/.*/证明等1个文件.zip$", site.Get("filespackage.ashx?menu=10&ids=" + Uri.EscapeDataString("'2'")));
+            Assert.Matches("^temp/[0-9a-f]{32}/证明.zip$", site.Get("filespackage.ashx?menu=10&ids=" + Uri.EscapeDataString("'2'")));
         }
     }
 }

@@ -85,6 +85,11 @@ namespace altaTec.Tests
             Assert.Contains("onclick='prok(2);'", html);
             Assert.Contains("<td id='item_0_1' ckid='1'>证件齐全</td><td align=center id='item_0_2'>Must</td>", html);
             Assert.Contains("var itemsLength=1;", html);
+
+            // the request's values stay text in the page and its script
+            html = site.Get("sendui.ashx?proid=11&recid=" + Uri.EscapeDataString("O'Neil") + "&to=");
+            Assert.Contains("onclick=\"OpenFlowLog('1','2','O\\u0027Neil');\"", html);
+            Assert.Contains("var recordId='O\\u0027Neil';", html);
         }
 
         [Fact]
@@ -115,6 +120,15 @@ namespace altaTec.Tests
             Assert.Contains("nodedesc='复核' value='3'", html);
             Assert.Contains("value='2' style='width:14px;height:14px;'  checked > 职员", html);
             Assert.Contains("var skipNodes='2';", html);
+
+            // handled by another user, the auto-send node stays: each listed node shows its own users
+            Site.Scalar("update XT_LCJD set XJJD='2,3' where lcid=2 and jdid=1");
+            Site.Scalar("update XT_LCJD set CLR='2' where lcid=2 and jdid=2");
+            Site.Scalar("update XT_LCJD set CLR='1' where lcid=2 and jdid=3");
+            html = Dialog(site, "20", site.NewLeave("自动", 1));
+            Assert.Contains("id='che_node2_users' value='2'", html);
+            Assert.Contains("id='che_node3_users' value='1'", html);
+            Assert.Contains("var skipNodes='';", html);
         }
     }
 }
