@@ -71,22 +71,17 @@ namespace altaTec.Address
 
         private static string GetJsonValue(string json, string name)
         {
-            //没有此项时为""
-            if (json.IndexOf(name) == -1)
-            {
-                return "";
-            }
-            int index = json.IndexOf(name) + name.Length;
-
-            return json.Substring(index, json.IndexOf("\"", index) - index);
+            return GetJsonValue(json, name, "\"");
         }
         private static string GetJsonValue(string json, string name, string end)
         {
-            if (json.IndexOf(name) == -1)
+            //没有此项时为""
+            int index = json.IndexOf(name);
+            if (index == -1)
             {
                 return "";
             }
-            int index = json.IndexOf(name) + name.Length;
+            index += name.Length;
 
             return json.Substring(index, json.IndexOf(end, index) - index);
         }

@@ -45,8 +45,9 @@ namespace altaTec.WebManager
             endorseNodeType = context.Request.QueryString["nt"].ToString(); //1加签,2转发
             action = endorseNodeType == "1" ? "加签" : "转发";
             string[] tss = cs.Split('.');
-            flowId = tss[0];
-            nodeId = tss[1];
+            //流程、节点为数字，下面的筛选条件由它们拼成
+            flowId = long.Parse(tss[0]).ToString();
+            nodeId = long.Parse(tss[1]).ToString();
             string remark = ts[0];
             InstanceManager instance = new InstanceManager(context,dm,pid);
             string superedition = instance.PopedomUserID;
@@ -69,7 +70,7 @@ namespace altaTec.WebManager
             {
                 if (bt == "2")
                 {
-                    drs = ttt.Select("qtid='0' and jsrid=" + UserId + " and lcid=" + long.Parse(flowId) + " and jdid=" + long.Parse(nodeId));
+                    drs = ttt.Select("qtid='0' and jsrid=" + UserId + " and lcid=" + flowId + " and jdid=" + nodeId);
                     k2 = drs.Length;
                     if (k2 == 0)
                     {
@@ -86,7 +87,7 @@ namespace altaTec.WebManager
                 else
                 {
                     //待处理标记
-                    drs = ttt.Select("qtid='0' and lcid=" + long.Parse(flowId) + " and jdid=" + long.Parse(nodeId));
+                    drs = ttt.Select("qtid='0' and lcid=" + flowId + " and jdid=" + nodeId);
                     k2 = drs.Length;
                     if (k2 == 0)
                     {
@@ -121,7 +122,7 @@ namespace altaTec.WebManager
             string scr;
 
             string hqid = "";
-            drs = ttt2.Select("jd1=" + long.Parse(nodeId) + " and ryid="+UserId+" and nt=0");
+            drs = ttt2.Select("jd1="+nodeId+" and ryid="+UserId+" and nt=0");
             if(drs.Length!=0)
             {
                 hqid = drs[0]["hqid"].ToString();
@@ -176,7 +177,7 @@ namespace altaTec.WebManager
             ss += "03:" + sw.ElapsedMilliseconds.ToString() + "; ";
             string pid2 = "";
 
-            drs = ttt2.Select("nt=" + long.Parse(endorseNodeType) + " and jd1=" + long.Parse(nodeId) + " and lx=1 and fromid=" + hqid + " and pc=" + batch, "cx asc");
+            drs = ttt2.Select("nt=" + long.Parse(endorseNodeType) + " and jd1=" + nodeId + " and lx=1 and fromid=" + hqid + " and pc=" + batch, "cx asc");
             int jj = drs.Length;
             drs2 = ttt3.Select("zt=0 and pid=0 and hqid=0 and jdid=" + long.Parse(instance.Flow.CurrentNodeID) + " and fsrid=" + UserId);
             if (drs2.Length != 0)

@@ -15,19 +15,18 @@ namespace altaTec.Tests
         [Fact]
         public void AddressComesFromCompanyRangesTheIpTableOrTheService()
         {
-            var site = new Site();
-            Assert.Equal("ok", site.Login("admin", "123456", "pc", "172.18.1.1"));
+            Assert.Equal("ok", new Site(clientIp: "172.18.1.1").Login());
             Assert.Equal("公司浦口内网", AddressOf("172.18.1.1"));
-            Assert.Equal("ok", site.Login("admin", "123456", "pc", "127.0.0.1"));
+            Assert.Equal("ok", new Site(clientIp: "127.0.0.1").Login());
             Assert.Equal("本机", AddressOf("127.0.0.1"));
-            Assert.Equal("ok", site.Login("admin", "123456", "pc", "192.0.2.1"));
+            Assert.Equal("ok", new Site(clientIp: "192.0.2.1").Login());
             Assert.Equal("未知", AddressOf("192.0.2.1"));
             try
             {
                 Site.SetSetting("GetAddress", "baidu");
-                Assert.Equal("ok", new Site().Login("admin", "123456", "pc", "203.0.113.7"));
+                Assert.Equal("ok", new Site(clientIp: "203.0.113.7").Login());
                 Assert.Equal("江苏省南京市", AddressOf("203.0.113.7"));
-                Assert.Equal("ok", new Site().Login("admin", "123456", "pc", "192.0.2.9"));
+                Assert.Equal("ok", new Site(clientIp: "192.0.2.9").Login());
                 Assert.Equal("未知", AddressOf("192.0.2.9"));
                 Assert.NotNull(Site.Scalar("select id from XT_ERRORLOG where errDesc='未知ip192.0.2.9'"));
             }

@@ -83,14 +83,6 @@ namespace altaTec.Tests
             return Post("login.ashx", "username", user, "password", password, "from", from);
         }
 
-        public string Login(string user, string password, string from, string clientIp)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, Root + "login.ashx");
-            request.Headers.Add("X-Forwarded-For", clientIp);
-            request.Content = new FormUrlEncodedContent(new Dictionary<string, string> { { "username", user }, { "password", password }, { "from", from } });
-            return client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
-        }
-
         private static string ProjectPath(string path)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
