@@ -29,7 +29,7 @@ namespace altaTec.WebManager
             DataManager dm = new DataManager();
             Stopwatch sw = new Stopwatch();  // 计时器
             sw.Start();
-            string ss = "";
+            string timings = "";
 
             DateTime curr = DateTime.Now;
 
@@ -37,40 +37,40 @@ namespace altaTec.WebManager
             string res = "ok";
             string pid = context.Request.QueryString["pid"].ToString();
             string recordId = context.Request.QueryString["rid"].ToString();
-            string cs = context.Request.QueryString["fnid"].ToString();
+            string flowNode = context.Request.QueryString["fnid"].ToString();
             string UserId = context.Session["userid"].ToString();
             string UserName = context.Session["usercnname"].ToString();
 
-            string[] ts = JsSecurity.DecryptByAES(context.Request.QueryString["p"].ToString()).Split(';');
+            string[] parts = JsSecurity.DecryptByAES(context.Request.QueryString["p"].ToString()).Split(';');
             endorseNodeType = context.Request.QueryString["nt"].ToString(); //1加签,2转发
             action = endorseNodeType == "1" ? "加签" : "转发";
-            string[] tss = cs.Split('.');
+            string[] flowNodeParts = flowNode.Split('.');
             //流程、节点为数字，下面的筛选条件由它们拼成
-            flowId = long.Parse(tss[0]).ToString();
-            nodeId = long.Parse(tss[1]).ToString();
-            string remark = ts[0];
+            flowId = long.Parse(flowNodeParts[0]).ToString();
+            nodeId = long.Parse(flowNodeParts[1]).ToString();
+            string remark = parts[0];
             InstanceManager instance = new InstanceManager(context,dm,pid);
-            string superedition = instance.PopedomUserID;
+            string popedomUserId = instance.PopedomUserID;
 
-            instance.FlowNode = cs;
+            instance.FlowNode = flowNode;
             instance.Flow.Init(recordId);
 
-            string orgDesc = instance.Flow.GetFlowState(recordId);
-            string bt = instance.Flow.GetNodeProperty(instance.Flow.CurrentNodeID, "JDLB");
+            string originalState = instance.Flow.GetFlowState(recordId);
+            string nodeType = instance.Flow.GetNodeProperty(instance.Flow.CurrentNodeID, "JDLB");
 
 
             int k, k2;
-            DataTable ttt = dm.ExecuteTable("select * from XT_LCRW where jlid=?",recordId);
-            DataTable ttt2 = dm.ExecuteTable("select * from XT_LCSL_HQ where jlid=?", recordId);
-            DataTable ttt3 = dm.ExecuteTable("select * from XT_LCSL_SPYJ where jlid=?", recordId);
+            DataTable tasks = dm.ExecuteTable("select * from XT_LCRW where jlid=?",recordId);
+            DataTable countersigns = dm.ExecuteTable("select * from XT_LCSL_HQ where jlid=?", recordId);
+            DataTable opinions = dm.ExecuteTable("select * from XT_LCSL_SPYJ where jlid=?", recordId);
             DataRow[] drs = null;
             DataRow[] drs2 = null;
             DataRow tdr = null;
             if (endorseNodeType == "1")
             {
-                if (bt == "2")
+                if (nodeType == "2")
                 {
-                    drs = ttt.Select("qtid='0' and jsrid=" + UserId + " and lcid=" + flowId + " and jdid=" + nodeId);
+                    drs = tasks.Select("qtid='0' and jsrid=" + UserId + " and lcid=" + flowId + " and jdid=" + nodeId);
                     k2 = drs.Length;
                     if (k2 == 0)
                     {
@@ -87,7 +87,7 @@ namespace altaTec.WebManager
                 else
                 {
                     //待处理标记
-                    drs = ttt.Select("qtid='0' and lcid=" + flowId + " and jdid=" + nodeId);
+                    drs = tasks.Select("qtid='0' and lcid=" + flowId + " and jdid=" + nodeId);
                     k2 = drs.Length;
                     if (k2 == 0)
                     {
@@ -106,23 +106,22 @@ namespace altaTec.WebManager
                     return res;
                 }
                 //记录状态、写流转日志
-                instance.Flow.FlowInstance.StateValue = orgDesc;
+                instance.Flow.FlowInstance.StateValue = originalState;
                 instance.Flow.FlowInstance.StateDescription = "加签中";
                 instance.Flow.FlowInstanceSave();
-                instance.Flow.RecordStateSave(recordId, orgDesc, "加签中", "加签");
+                instance.Flow.RecordStateSave(recordId, originalState, "加签中", "加签");
             }
-            ss += "01:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            timings += "01:" + sw.ElapsedMilliseconds.ToString() + "; ";
 
-            string s;
-            string yj = "";
+            string receivers = "";
             string ryid;
             string uuid;
             string pc = "";
             string batch = DateTime.Now.Ticks.ToString();
-            string scr;
+            string notify;
 
             string hqid = "";
-            drs = ttt2.Select("jd1="+nodeId+" and ryid="+UserId+" and nt=0");
+            drs = countersigns.Select("jd1="+nodeId+" and ryid="+UserId+" and nt=0");
             if(drs.Length!=0)
             {
                 hqid = drs[0]["hqid"].ToString();
@@ -131,7 +130,7 @@ namespace altaTec.WebManager
             if(hqid=="")
             {
                 hqid = dm.GetNewID();
-                tdr = ttt2.NewRow();
+                tdr = countersigns.NewRow();
                 tdr["hqid"] = hqid;
                 tdr["jlid"] = recordId;
                 tdr["jd1"] = nodeId;
@@ -144,54 +143,53 @@ namespace altaTec.WebManager
                 tdr["fromid"] = "0";
                 tdr["pc"] = hqid;
                 tdr["nt"] = "0";
-                ttt2.Rows.Add(tdr);
+                countersigns.Rows.Add(tdr);
             }
 
-            ss += "02:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            timings += "02:" + sw.ElapsedMilliseconds.ToString() + "; ";
             //endorseNodeType 1、加签 2、转发
             //增加任务操作人
-            for (k = 1; k < ts.Length; k++)
+            for (k = 1; k < parts.Length; k++)
             {
-                string[] tts = ts[k].Split(',');
-                ryid = tts[0];
-                yj = yj + (k == 1 ? "" : ",") + ryid;
-                tdr = ttt2.NewRow();
+                string[] receiver = parts[k].Split(',');
+                ryid = receiver[0];
+                receivers = receivers + (k == 1 ? "" : ",") + ryid;
+                tdr = countersigns.NewRow();
                 tdr["hqid"] = dm.GetNewID();
                 tdr["jlid"] = recordId;
                 tdr["jd1"] = nodeId;
                 tdr["jd2"] = nodeId;
                 tdr["ryid"] = ryid;
                 tdr["zt"] = "0";
-                tdr["cx"] = tts[1];
+                tdr["cx"] = receiver[1];
                 tdr["ryid2"] = UserId;
                 tdr["lx"] = "1";
                 tdr["fromid"] = hqid;
                 tdr["pc"] = batch;
                 tdr["nt"] = endorseNodeType;
-                if(superedition!= UserId)
+                if(popedomUserId!= UserId)
                 {
-                    tdr["ryid3"] = superedition;
+                    tdr["ryid3"] = popedomUserId;
                 }
-                ttt2.Rows.Add(tdr);
+                countersigns.Rows.Add(tdr);
             }
-            ss += "03:" + sw.ElapsedMilliseconds.ToString() + "; ";
-            string pid2 = "";
+            timings += "03:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            string parentId = "";
 
-            drs = ttt2.Select("nt=" + long.Parse(endorseNodeType) + " and jd1=" + nodeId + " and lx=1 and fromid=" + hqid + " and pc=" + batch, "cx asc");
-            int jj = drs.Length;
-            drs2 = ttt3.Select("zt=0 and pid=0 and hqid=0 and jdid=" + long.Parse(instance.Flow.CurrentNodeID) + " and fsrid=" + UserId);
+            drs = countersigns.Select("nt=" + long.Parse(endorseNodeType) + " and jd1=" + nodeId + " and lx=1 and fromid=" + hqid + " and pc=" + batch, "cx asc");
+            int count = drs.Length;
+            drs2 = opinions.Select("zt=0 and pid=0 and hqid=0 and jdid=" + long.Parse(instance.Flow.CurrentNodeID) + " and fsrid=" + UserId);
             if (drs2.Length != 0)
             {
-                pid2 = drs2[0]["id"].ToString();
+                parentId = drs2[0]["id"].ToString();
             }
             else
             {
-                pid2 = "0";
+                parentId = "0";
             }
 
-            string uuid2 = dm.GetNewID();
-            string approvalOpinionId = instance.Flow.AddNewApprovalOpinion2(ttt3, recordId, UserId, instance.Flow.CurrentNodeID, yj, remark, "提交" + action, endorseNodeType, instance.Flow.GetNodeProperty(instance.Flow.CurrentNodeID, "JDMC") + "加签", pid2, hqid);
-            ss += "04:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            string approvalOpinionId = instance.Flow.AddNewApprovalOpinion2(opinions, recordId, UserId, instance.Flow.CurrentNodeID, receivers, remark, "提交" + action, endorseNodeType, instance.Flow.GetNodeProperty(instance.Flow.CurrentNodeID, "JDMC") + "加签", parentId, hqid);
+            timings += "04:" + sw.ElapsedMilliseconds.ToString() + "; ";
 
             for (k = 0; k < drs.Length; k++)
             {
@@ -200,27 +198,26 @@ namespace altaTec.WebManager
                 {
                     ryid = drs[k]["ryid"].ToString();
                     uuid = dm.GetNewID();
-                    s = remark;
-                    scr = "";
+                    notify = "";
                     if (endorseNodeType == "1")
                     {
-                        scr = "1"; //加签时站内短信和微信处理,转发时走全局设置
+                        notify = "1"; //加签时站内短信和微信处理,转发时走全局设置
                     }
                     else
                     {
-                        scr = "0";
+                        notify = "0";
                     }
 
 
-                    instance.Flow.AddNewApproval2(ttt3, recordId, UserId, nodeId, ryid, endorseNodeType, instance.Flow.GetNodeProperty(nodeId, "JDMC") + action, approvalOpinionId, fromId);
+                    instance.Flow.AddNewApproval2(opinions, recordId, UserId, nodeId, ryid, endorseNodeType, instance.Flow.GetNodeProperty(nodeId, "JDMC") + action, approvalOpinionId, fromId);
                     //发送待办
-                    string subString6 = action + "(" + instance.Flow.FlowInstance.Description + ")";
-                    if (subString6.Length > 100)
+                    string taskTitle = action + "(" + instance.Flow.FlowInstance.Description + ")";
+                    if (taskTitle.Length > 100)
                     {
-                        subString6 = subString6.Substring(0, 100);
+                        taskTitle = taskTitle.Substring(0, 100);
                     }
 
-                    tdr = ttt.NewRow();
+                    tdr = tasks.NewRow();
                     tdr["ID"] = uuid;
                     tdr["LCID"] = flowId;
                     tdr["JDID"] = nodeId;
@@ -230,19 +227,19 @@ namespace altaTec.WebManager
                     tdr["FSRID"] = UserId;
                     tdr["LX"] = "加签";
                     tdr["fl"] = "加签";
-                    tdr["CXMC"] = subString6;
+                    tdr["CXMC"] = taskTitle;
                     tdr["dl"] = 0;
                     tdr["bdlrid"] = ryid;
-                    tdr["bz"] = s;
+                    tdr["bz"] = remark;
                     tdr["jdms"] = instance.Flow.GetNodeProperty(nodeId, "JDMC");
                     tdr["jsr"] = instance.Flow.GetUserCnName(dm,ryid);
                     tdr["fsr"] = UserName;
                     tdr["qtid"] = fromId;
-                    tdr["tb"] = scr;
+                    tdr["tb"] = notify;
                     tdr["SYSTEM_ID"] = DataManager.GetSystemID();
-                    tdr["QUERY_AUTH"] = superedition;
+                    tdr["QUERY_AUTH"] = popedomUserId;
 
-                    ttt.Rows.Add(tdr);
+                    tasks.Rows.Add(tdr);
 
                     string syncSystemId = instance.Flow.GetSynchronizeSystemID(nodeId);
                     if (syncSystemId != "")
@@ -253,52 +250,52 @@ namespace altaTec.WebManager
                     string wdesc = action + "("+instance.Flow.FlowInstance.Description+")";
                     instance.Messaging.WeChatSend(UserManager.GetUsersName(instance.SystemDataManager, ryid, "|"), instance.Flow.GetTaskWeiChatContent(wdesc, uuid, ryid), instance.Flow.FlowInstance.Description, wdesc, uuid);
                     pc = drs[k]["cx"].ToString();
-                    ss += "05:" + sw.ElapsedMilliseconds.ToString() + "; ";
+                    timings += "05:" + sw.ElapsedMilliseconds.ToString() + "; ";
                 }
             }//for
 
-            if (yj != "")
+            if (receivers != "")
             {
-                string[] ids = yj.Split(',');
+                string[] ids = receivers.Split(',');
                 DataTable dtNames = dm.ExecuteTable("select xingming from com_yhb where id in (" + string.Join(",", Array.ConvertAll(ids, id => "?")) + ")", ids);
-                yj = "";
-                jj = dtNames.Rows.Count;
-                for (k = 0; k < jj; k++)
+                receivers = "";
+                count = dtNames.Rows.Count;
+                for (k = 0; k < count; k++)
                 {
-                    yj = yj + "、" + dtNames.Rows[k][0].ToString();
+                    receivers = receivers + "、" + dtNames.Rows[k][0].ToString();
                 }
-                if (yj != "")
+                if (receivers != "")
                 {
-                    if (yj.Length > 100)
+                    if (receivers.Length > 100)
                     {
-                        yj = yj.Substring(1, 100);
+                        receivers = receivers.Substring(1, 100);
                     }
                     else
                     {
-                        yj = yj.Substring(1);
+                        receivers = receivers.Substring(1);
                     }
                 }
             }
-            ss += "06:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            timings += "06:" + sw.ElapsedMilliseconds.ToString() + "; ";
 
-            WriteLog(dm, instance, remark, recordId, UserId, yj);
-            ss += "07:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            WriteLog(dm, instance, remark, recordId, UserId, receivers);
+            timings += "07:" + sw.ElapsedMilliseconds.ToString() + "; ";
 
             //完成待办事项及SESSION
             if(context.Session["loginguid"]!=null)
             {
                 instance.Flow.DeleteTaskValidate(context.Session["loginguid"].ToString());
             }
-            ss += "08:" + sw.ElapsedMilliseconds.ToString() + "; ";
+            timings += "08:" + sw.ElapsedMilliseconds.ToString() + "; ";
             if (sw.ElapsedMilliseconds > 2000)
             {
-                dm.Operator.ExecuteNonQuery("insert into XT_ERRORLOG (id,funcode,xml) values ('" + dm.GetNewID() + "','4','flow_endfose2.ashx:" + ss + "')");
+                dm.Operator.ExecuteNonQuery("insert into XT_ERRORLOG (id,funcode,xml) values ('" + dm.GetNewID() + "','4','flow_endorse2.ashx:" + timings + "')");
             }
 
             instance.Flow.XT_TASKS_DONE_SAVE();
-            dm.Operator.Save(ttt, "XT_LCRW", "id");
-            dm.Operator.Save(ttt2, "XT_LCSL_HQ", "id");
-            dm.Operator.Save(ttt3, "XT_LCSL_SPYJ", "id");
+            dm.Operator.Save(tasks, "XT_LCRW", "id");
+            dm.Operator.Save(countersigns, "XT_LCSL_HQ", "id");
+            dm.Operator.Save(opinions, "XT_LCSL_SPYJ", "id");
             dm.Operator.CloseConnection();
 
             return res;
@@ -310,15 +307,14 @@ namespace altaTec.WebManager
             DataRow drl = dtl.NewRow();
             drl["ID"] = instance.GetNewID();
             drl["CXMC"] = instance.Flow.FlowInstanceDescription;
-            object ooo = dm.ExecuteScalar("select max(czsj) from XT_LCRZ where jlid=? and jdid_d=?", recordId, instance.Flow.CurrentNodeID);
-            if (ooo != null && ooo.ToString() != "")
+            object lastTime = dm.ExecuteScalar("select max(czsj) from XT_LCRZ where jlid=? and jdid_d=?", recordId, instance.Flow.CurrentNodeID);
+            if (lastTime != null && lastTime.ToString() != "")
             {
-                drl["jssj"] = ooo.ToString();
+                drl["jssj"] = lastTime.ToString();
             }
             drl["LCID"] = flowId;
             drl["JDID"] = nodeId;
             drl["JDMC"] = action;
-            drl["JLID"] = recordId;
             drl["JLID"] = recordId;
             if (endorseNodeType == "1")
             {
