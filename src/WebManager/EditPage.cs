@@ -136,7 +136,7 @@ namespace altaTec.WebManager
                 DataTable dt_sub = null;
                 DataRow dr = null;
                 DataRow[] drows = null;
-                Boolean x;
+                Boolean createNew;
                 string sqlstr;
                 string fieldName;
                 string fieldValue;
@@ -145,15 +145,15 @@ namespace altaTec.WebManager
 
                 XmlNodeList xnodes;
                 XmlNode xnode;
-                DataTable dtS;
+                DataTable editElements;
                 
-                DataRow drs;
+                DataRow drEdit;
                 int cc;
                 XmlNodeList xsubnodes;
                 DataRow dr2;
                 int k,j, p;
-                int countZJ = recordIds.Length;
-                for (int ii = 0; ii < countZJ; ii++)
+                int recordCount = recordIds.Length;
+                for (int ii = 0; ii < recordCount; ii++)
                 {
                     RecordId = recordIds[ii];
                     isNew = false;
@@ -202,7 +202,7 @@ namespace altaTec.WebManager
 
 
                     xnodes = doc.DocumentElement.ChildNodes[0].ChildNodes;
-                    dtS = program.EditElements;
+                    editElements = program.EditElements;
 
                     int l = xnodes.Count;
                     for (j = 1; j < l; j++)
@@ -210,10 +210,10 @@ namespace altaTec.WebManager
                         fieldName = xnodes[j].Name.Substring(1);
                         fieldValue = xnodes[j].InnerText;
                         
-                        drs = dtS.Select("kjid=" + fieldName)[0];
-                        s = drs["sx"].ToString();
-                        string fieldName2 = StringHelper.GetRightString(drs["dyzd"].ToString());
-                        bool update = (inst.FieldPopedom.PERMISSION_WRITE(fieldName2, drs["kjid"].ToString()) && fieldValue != "******");
+                        drEdit = editElements.Select("kjid=" + fieldName)[0];
+                        s = drEdit["sx"].ToString();
+                        string fieldName2 = StringHelper.GetRightString(drEdit["dyzd"].ToString());
+                        bool update = (inst.FieldPopedom.PERMISSION_WRITE(fieldName2, drEdit["kjid"].ToString()) && fieldValue != "******");
                         if (!update && flow != "")
                         {
                             fieldName = StringHelper.GetParamValue(s, "allowsave");
@@ -227,7 +227,7 @@ namespace altaTec.WebManager
                         }
                         if (update)
                         {
-                            string controlType = drs["kjlx"].ToString();
+                            string controlType = drEdit["kjlx"].ToString();
 
 
                             if (fieldValue == "")
@@ -240,7 +240,7 @@ namespace altaTec.WebManager
                                 {
                                     fieldValue = GetNewFiles(dataManager, fieldValue);
                                 }
-                                if (drs["qzzdlx"].ToString() == "1" || drs["qzzdlx"].ToString() == "2" || drs["qzzdlx"].ToString() == "3" || drs["qzzdlx"].ToString() == "4")
+                                if (drEdit["qzzdlx"].ToString() == "1" || drEdit["qzzdlx"].ToString() == "2" || drEdit["qzzdlx"].ToString() == "3" || drEdit["qzzdlx"].ToString() == "4")
                                 {
                                     dr[fieldName2] = fieldValue;
                                 }
@@ -281,12 +281,12 @@ namespace altaTec.WebManager
 
                     if (isNew)
                     {
-                        Boolean flag = false;
+                        Boolean addFld = false;
                         if (program.Properties["JSON"].ToString().Contains("saveowner"))
                         {
                             if (!dt_sub.Columns.Contains("sysuserid"))
                             {
-                                flag = true;
+                                addFld = true;
                             }
                             else
                             {
@@ -298,7 +298,7 @@ namespace altaTec.WebManager
                         curr_name = program.EditTableName;
                         curr_prog = program;
                         inst.BusinessDataManager.Append(dt_sub, program.EditTableName);
-                        if (flag)
+                        if (addFld)
                         {
                             dataManager.ExecuteNonQuery("ALTER TABLE " + program.EditTableName + " ADD sysuserid bigint NULL");
                             dataManager.ExecuteNonQuery("update " + program.EditTableName + " set sysuserid=? where " + program.PrimaryKey + "=?", userId, RecordId);
@@ -358,18 +358,18 @@ namespace altaTec.WebManager
                             s = xsubnodes[k].Attributes["id"].Value;
                             if (s == "")
                             {
-                                x = true;
+                                createNew = true;
                                 drows = null;
                                 s = dataManager.GetNewID();
                             }
                             else
                             {
                                 drows = dt_sub.Select(primaryKey + "='" + s + "'");
-                                x = false;
+                                createNew = false;
                             }
-                            if (x || drows.Length == 0)
+                            if (createNew || drows.Length == 0)
                             {
-                                x = true;
+                                createNew = true;
                                 dr2 = dt_sub.NewRow();
                                 if(!primaryAuto)
                                 {
@@ -384,13 +384,13 @@ namespace altaTec.WebManager
                             else
                             {
                                 dr2 = drows[0];
-                                x = false;
+                                createNew = false;
                             }
                             dr2["sysrowindex"] = (k + 1).ToString();
 
                             xnodes = xsubnodes[k].ChildNodes;
                             p =xnodes.Count;
-                            Boolean bp = true;
+                            Boolean hasBlank = true;
                             for (j = 0; j < p; j++)
                             {
                                 fieldName = xnodes[j].Name;
@@ -410,21 +410,21 @@ namespace altaTec.WebManager
                                             fieldValue = GetNewFiles(dataManager, fieldValue);
                                         }
                                         dr2[fieldName] = fieldValue;
-                                        bp = false;
+                                        hasBlank = false;
                                     }
                                 }
                             }
 
-                            if (x)
+                            if (createNew)
                             {
-                                if(!bp)
+                                if(!hasBlank)
                                 {
                                     dt_sub.Rows.Add(dr2);
                                 }
                             }
                             else
                             {
-                                if(bp)
+                                if(hasBlank)
                                 {
                                     dr2.Delete();
                                 }
@@ -529,7 +529,7 @@ namespace altaTec.WebManager
         }
 
 
-        string getdesc(string name)
+        string GetFieldDescription(string name)
         {
             string res = name;
             foreach(DataRow dr in curr_prog.EditElements.Rows)
@@ -551,22 +551,22 @@ namespace altaTec.WebManager
                 return s;
             }
             string res = "";
-            foreach (string sss in s.Split('|'))
+            foreach (string file in s.Split('|'))
             {
                 //已保存的附件（md5:文件名）不变
-                if (!sss.Contains("/"))
+                if (!file.Contains("/"))
                 {
-                    res += (res == "" ? "" : "|") + sss;
+                    res += (res == "" ? "" : "|") + file;
                     continue;
                 }
-                int p = sss.LastIndexOf(".");
-                string file_type = sss.Substring(p + 1);
-                string lj = sss.Substring(0, p);
-                p = lj.LastIndexOf("/");
-                string file_url =lj.Substring(0,p);
-                lj = lj.Substring(p + 1);
-                res += (res == "" ? "" : "|") + file_type + ":"+lj;
-                dm.ExecuteNonQuery("if not exists (select * from XT_FILE_LOG where file_md5=?) insert into XT_FILE_LOG (file_md5,file_path,file_name,file_full) values (?,?,?,?)", file_type, file_type, file_url, lj,sss);
+                int p = file.LastIndexOf(".");
+                string md5 = file.Substring(p + 1);
+                string fileName = file.Substring(0, p);
+                p = fileName.LastIndexOf("/");
+                string filePath =fileName.Substring(0,p);
+                fileName = fileName.Substring(p + 1);
+                res += (res == "" ? "" : "|") + md5 + ":"+fileName;
+                dm.ExecuteNonQuery("if not exists (select * from XT_FILE_LOG where file_md5=?) insert into XT_FILE_LOG (file_md5,file_path,file_name,file_full) values (?,?,?,?)", md5, md5, filePath, fileName,file);
             }
             return res;
         }
@@ -579,12 +579,9 @@ namespace altaTec.WebManager
         public int GetStringByteLength(string str)
         {
             int icount = 0;
-            string s = str;
-            for (int i = 0; i < s.Length; i++)
+            for (int i = 0; i < str.Length; i++)
             {
-                char d = s[i];
-                string kk = d.ToString() ?? "";
-                icount += Encoding.Default.GetByteCount(kk);
+                icount += Encoding.Default.GetByteCount(str[i].ToString());
             }
             return icount;
         }
@@ -604,7 +601,7 @@ namespace altaTec.WebManager
             string providerType;
             string s;
             int len2;
-            int kk = 1;
+            int row = 1;
             foreach (DataRow dr in dt.Rows)
             {
                 if(dr["DataType"].ToString() =="System.String")
@@ -612,7 +609,7 @@ namespace altaTec.WebManager
                     fieldName = dr["ColumnName"].ToString();
                     len = int.Parse(dr["ColumnSize"].ToString());
                     providerType = dr["ProviderType"].ToString();
-                    kk = 1;
+                    row = 1;
                     foreach (DataRow dr2 in curr_dt.Rows)
                     {
                         if (dr2.RowState != DataRowState.Deleted && curr_dt.Columns.Contains(fieldName))
@@ -623,7 +620,7 @@ namespace altaTec.WebManager
                                 len2 = GetStringByteLength(s);
                                 if (len2 > len)
                                 {
-                                    res += (curr_sub == "" ? "" : "［" + curr_sub + "］第" + kk.ToString() + "行") + "［" + getdesc(fieldName) + "］长度超出范围，当前" + len2.ToString() + "个，最大" + len + "个字符(汉字占2个)";
+                                    res += (curr_sub == "" ? "" : "［" + curr_sub + "］第" + row.ToString() + "行") + "［" + GetFieldDescription(fieldName) + "］长度超出范围，当前" + len2.ToString() + "个，最大" + len + "个字符(汉字占2个)";
                                 }
                             }
                             else
@@ -631,10 +628,10 @@ namespace altaTec.WebManager
                                 len2 = s.Length;
                                 if (len2 > len)
                                 {
-                                    res += (curr_sub == "" ? "" : "［" + curr_sub + "］第" + kk.ToString() + "行") + "［" + getdesc(fieldName) + "］长度超出范围，当前" + len2.ToString() + "个，最大" + len + "个字符";
+                                    res += (curr_sub == "" ? "" : "［" + curr_sub + "］第" + row.ToString() + "行") + "［" + GetFieldDescription(fieldName) + "］长度超出范围，当前" + len2.ToString() + "个，最大" + len + "个字符";
                                 }
                             }
-                            kk++;
+                            row++;
                         }
                     }
                 }
