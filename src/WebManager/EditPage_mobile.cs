@@ -9,7 +9,6 @@ namespace altaTec.WebManager
 {
     public class EditPage_mobile : IEditPage
     {
-        private FlowManager flowManager;
         private string userId;
         private DateTime now = DateTime.Now;
         private string nowString;
@@ -68,7 +67,7 @@ namespace altaTec.WebManager
                 }
 
                 //开始保存
-                this.Save_(this.context, this.dm, this.paras, this.rows);
+                this.SaveRecord(this.context, this.dm, this.paras, this.rows);
                 if (OnAfterSave != null)
                 {
                     OnAfterSave(dm, this.recordId);
@@ -103,12 +102,12 @@ namespace altaTec.WebManager
             }
         }
 
-        private string Save_(HttpContext context, DataManager dm, Dictionary<string, string> pageParas, Dictionary<string, string> columns)
+        private string SaveRecord(HttpContext context, DataManager dm, Dictionary<string, string> pageParas, Dictionary<string, string> columns)
         {
             InstanceManager inst = new InstanceManager(context, dm, pageParas["progId"]);
             ProgramManager pm = inst.Program;
             DataTable editElements = inst.Program.EditElements;
-            string nodeID = pageParas["nodeId"]; ;
+            string nodeID = pageParas["nodeId"];
             string recordID = columns["id"];
             JObject jo = JsonConvert.DeserializeObject<JObject>("{" + pm.Properties["json"].ToString() + "}");
 
@@ -145,7 +144,7 @@ namespace altaTec.WebManager
                 dr = dt.Rows[0];
             }
             //取编辑字段值
-            string fieldName, value, valueType, cxmc, sqlStr2;
+            string fieldName, value, cxmc, sqlStr2;
             bool isWritable;
             foreach (DataRow drEdit in editElements.Rows)
             {
@@ -199,8 +198,7 @@ namespace altaTec.WebManager
                                     sqlStr2 = "xt_objectsvalues";
                                 }
                                 inst.BusinessDbOperator.ExecuteNonQuery("delete " + sqlStr2 + " where rid=?", new object[] { recordID });
-                                string[] yy = value.Split(',');
-                                foreach (string str in yy)
+                                foreach (string str in value.Split(','))
                                 {
                                     if (str.IndexOf("$") == -1)
                                     {
@@ -252,7 +250,7 @@ namespace altaTec.WebManager
                 inst.BusinessDataManager.Update(dt, pm.EditTableName, pm.PrimaryKey);
             }
             //处理流程SQL的插入工作
-            if (nodeID != "" & isNew)
+            if (nodeID != "" && isNew)
             {
                 #region 插入流程
 

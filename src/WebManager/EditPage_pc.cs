@@ -210,20 +210,20 @@ namespace altaTec.WebManager
                         cxmc = drEdit["sx"].ToString();
                         //2011/3/28修改
                         fieldName = StringHelper.GetRightString(drEdit["dyzd"].ToString());
-                        bool bl = inst.FieldPopedom.PERMISSION_WRITE(fieldName, drEdit["kjid"].ToString()) && value != "******";
+                        bool isWritable = inst.FieldPopedom.PERMISSION_WRITE(fieldName, drEdit["kjid"].ToString()) && value != "******";
 
-                        if (!bl && flowString != "")
+                        if (!isWritable && flowString != "")
                         {
                             sqlStr = StringHelper.GetParamValue(cxmc, "allowsave");
                             if (sqlStr != "")
                             {
                                 if (("," + sqlStr + ",").IndexOf("," + StringHelper.GetRightString(flowString) + ",") != -1)
                                 {
-                                    bl = true;
+                                    isWritable = true;
                                 }
                             }
                         }
-                        if (bl)
+                        if (isWritable)
                         {
 
                             valueType = drEdit["kjlx"].ToString();
@@ -258,8 +258,7 @@ namespace altaTec.WebManager
                                             sqlStr = "xt_objectsvalues";
                                         }
                                         inst.BusinessDbOperator.ExecuteNonQuery("delete " + sqlStr + " where rid=?", new object[] { recordID });
-                                        string[] yy = value.Split(',');
-                                        foreach (string str in yy)
+                                        foreach (string str in value.Split(','))
                                         {
                                             fieldName = str;
                                             if (fieldName.IndexOf("$") == -1)
@@ -527,7 +526,7 @@ namespace altaTec.WebManager
                 dataManager.Append(errDt, "XT_ErrorLog");
                 string strError = ex.Message;
                 //2014/07/25
-                if (strError.Contains("截断") == true)
+                if (strError.Contains("截断"))
                 {
                     strError = CheckStringLength();
                 }
@@ -550,13 +549,13 @@ namespace altaTec.WebManager
         public string CheckStringLength()
         {
             string retStr = "";
-            DataTable dt = new DataTable();
+            DataTable dt;
             DataManager dm = new DataManager();
             bool hasErr;
             foreach (DataColumn dc in this.curr_dt.Columns)
             {
                 dt = this.curr_dt.Copy();
-                if (dc.DataType == Type.GetType("System.String"))
+                if (dc.DataType == typeof(string))
                 {
                     foreach (DataRow dr in dt.Rows)
                     {
@@ -609,7 +608,7 @@ namespace altaTec.WebManager
                 return s;
             }
             string retStr = "";
-            string md5Str, fileName, rPath;
+            string md5Str, filePath;
 
             foreach (string file in s.Split('|'))
             {
@@ -623,12 +622,12 @@ namespace altaTec.WebManager
                 int p = file.LastIndexOf(".");
                 md5Str = file.Substring(p + 1);
                 //2008/3/31
-                string s1 = file.Substring(0, p);
-                p = s1.LastIndexOf("/");
-                fileName = s1.Substring(0, p);
-                s1 = s1.Substring(p + 1);
-                retStr += (retStr == "" ? "" : "|") + md5Str + ":" + s1;
-                dm.ExecuteNonQuery("if not exists (select * from XT_FILE_LOG where file_md5=?) insert into XT_FILE_LOG (file_md5,file_path,file_name,file_full) values (?,?,?,?)", new object[] { md5Str, md5Str, fileName, s1, file });
+                string fileName = file.Substring(0, p);
+                p = fileName.LastIndexOf("/");
+                filePath = fileName.Substring(0, p);
+                fileName = fileName.Substring(p + 1);
+                retStr += (retStr == "" ? "" : "|") + md5Str + ":" + fileName;
+                dm.ExecuteNonQuery("if not exists (select * from XT_FILE_LOG where file_md5=?) insert into XT_FILE_LOG (file_md5,file_path,file_name,file_full) values (?,?,?,?)", new object[] { md5Str, md5Str, filePath, fileName, file });
 
             }
             return retStr;
