@@ -58,7 +58,6 @@ namespace altaTec.WebManager
 
             if (str_nodesid == "")
             {
-                str_nodesid = "";
                 context.Response.Write("<script>alert('没有可操作的节点(状态:" + flowManager.GetFlowState(recordIdList[0]) + ")，请联系管理员！');parent.hideDialog();</script>");
                 context.Response.End();
             }
@@ -83,7 +82,6 @@ namespace altaTec.WebManager
                 sb.Append("<body style='margin:0px;' bgcolor='#ffffff'><div style='width:100%;height:auto;'>");
 
                 string remark2CodeAttr = "1";
-                string remark2Code = "";                
                 if (flowManager.GetNodeProperty(currNodeId, "QZZD") != "") {
                     //流程发送备注保存为JSON格式（如果考虑到兼容性，要在流程发送配置里增加一个配置项目）
                     remark2CodeAttr = "2";                   
@@ -95,8 +93,8 @@ namespace altaTec.WebManager
                     }
 
                     DataTable dataTable = flowManager.SysDataManager.ExecuteTable("select ms,sfbx,id from XT_LCJD_CheckList where " + checktermTxt);
-                    nodesCount = dataTable.Rows.Count;
-                    if (nodesCount == 0)   //如果没有查到相对应的检查项目,还是按之前的走
+                    int itemsCount = dataTable.Rows.Count;
+                    if (itemsCount == 0)   //如果没有查到相对应的检查项目,还是按之前的走
                     {
                         remark2CodeAttr = "1";
                     }
@@ -110,7 +108,7 @@ namespace altaTec.WebManager
                         sb.Append("<td>检查意见</td>");
                         sb.Append("</tr>");
                         string attr = "";
-                        for (int i = 0; i < nodesCount; i++) {
+                        for (int i = 0; i < itemsCount; i++) {
                             attr = dataTable.Rows[i]["sfbx"].ToString() == "是" ? "Must" : "Need";
                             sb.Append("<tr>");
                             //必须
@@ -140,7 +138,7 @@ namespace altaTec.WebManager
                         }                        
                         sb.Append("</table>");
 
-                        sb.Append("<script type='text/javascript'>var itemsLength=" + nodesCount.ToString() + ";</script>"); 
+                        sb.Append("<script type='text/javascript'>var itemsLength=" + itemsCount.ToString() + ";</script>"); 
                     }
                 }
 
@@ -279,7 +277,6 @@ namespace altaTec.WebManager
                 sb.Append("<div style='position:fixed; bottom:0; background:#aaaaaa; width:100%;height:auto;'>");
                 if (isNodeType4) {
                     sb.Append("<input type='button' value='确定' onclick='prok(" + remark2CodeAttr + ");'> <input id='butClose' type='button' value='取消'class=butn2 onclick='parent.hideDialog();'> <input type='button' value='日志'  onclick=\"OpenFlowLog('" + flowId + "','" + currNodeId + "','" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(recordId)) + "');\">");
-                    sb.Append("");
                 
                 }else{
                     sb.Append("<div style='width:50%;float:left;color:#268ED5;background-color:#ECEDEF;' onclick='ok(" + remark2CodeAttr + ");'>"+status+"</div>");

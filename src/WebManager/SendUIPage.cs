@@ -60,7 +60,6 @@ namespace altaTec.WebManager
             }
             if (strNodesId == "")
             {
-                strNodesId = "";
                 context.Response.Write("<script>alert('没有可操作的节点(状态:" + flowManager.GetFlowState(recordId) + ")，请联系管理员！');parent.hideDialog();</script>");
                 context.Response.End();
             }
@@ -109,19 +108,19 @@ namespace altaTec.WebManager
                 }
                 else
                 {
-                    string SFBX = "";
+                    string mustOrNeed = "";
                     strHtml.Append("<table class='table1' id='table1' style='BORDER-COLLAPSE: collapse'  border='0' cellspacing='0' cellpadding='4' ><tr align=center style='height:25px;background-image:url(../../UI/frame/default/line4.gif);'><td>检查项目</td><td>必须/需要</td><td>需要检查</td><td>检查结果</td><td>检查意见</td></tr>");
                     for (int qi = 0; qi < qcount; qi++)
                     {
-                        SFBX = dtCheckList.Rows[qi]["sfbx"].ToString() == "是" ? "Must" : "Need";
+                        mustOrNeed = dtCheckList.Rows[qi]["sfbx"].ToString() == "是" ? "Must" : "Need";
                         strHtml.Append("<tr>");
-                        if (SFBX == "Must")
+                        if (mustOrNeed == "Must")
                         {
-                            strHtml.Append("<td id='item_" + qi + "_1' ckid='" + dtCheckList.Rows[qi]["id"] + "'>" + dtCheckList.Rows[qi]["ms"] + "</td><td align=center id='item_" + qi + "_2'>" + SFBX + "</td><td align='center'><input type='checkbox' checked disabled ></td><td id='td" + qi + "'><input type='hidden' id='item_" + qi + "_310' value=''>YES&nbsp;<input type='checkbox' name='item_" + qi + "_31' onclick='checklist_select(this," + qi + ")' value='YES'>&nbsp;&nbsp;NO&nbsp;<input value='NO' type='checkbox' name='item_" + qi + "_31' onclick='checklist_select(this," + qi + ")'></td><td><input type='input' style='width:80px;border:0px;' id='item_" + qi + "_4'></td>");
+                            strHtml.Append("<td id='item_" + qi + "_1' ckid='" + dtCheckList.Rows[qi]["id"] + "'>" + dtCheckList.Rows[qi]["ms"] + "</td><td align=center id='item_" + qi + "_2'>" + mustOrNeed + "</td><td align='center'><input type='checkbox' checked disabled ></td><td id='td" + qi + "'><input type='hidden' id='item_" + qi + "_310' value=''>YES&nbsp;<input type='checkbox' name='item_" + qi + "_31' onclick='checklist_select(this," + qi + ")' value='YES'>&nbsp;&nbsp;NO&nbsp;<input value='NO' type='checkbox' name='item_" + qi + "_31' onclick='checklist_select(this," + qi + ")'></td><td><input type='input' style='width:80px;border:0px;' id='item_" + qi + "_4'></td>");
                         }
                         else
                         {
-                            strHtml.Append("<td id='item_" + qi + "_1' ckid='" + dtCheckList.Rows[qi]["id"] + "'>" + dtCheckList.Rows[qi]["ms"] + "</td><td align=center id='item_" + qi + "_2'>" + SFBX + "</td><td align='center'><input type='checkbox' name='item_" + qi + "_32' onclick='checklist_select32(this," + qi + ")' value='YES'></td><td id='td" + qi + "'><input type='hidden' id='item_" + qi + "_310' value='NA'><span id='span_" + qi + "_31' style='display:none;'>YES&nbsp;<input type='checkbox' name='item_" + qi + "_31' onclick='checklist_select(this," + qi + ")' value='YES'>&nbsp;&nbsp;NO&nbsp;<input value='NO' type='checkbox' name='item_" + qi + "_31' onclick='checklist_select(this," + qi + ")'></span></td><td><input type='input' style='width:80px;border:0px;' id='item_" + qi + "_4'></td>");
+                            strHtml.Append("<td id='item_" + qi + "_1' ckid='" + dtCheckList.Rows[qi]["id"] + "'>" + dtCheckList.Rows[qi]["ms"] + "</td><td align=center id='item_" + qi + "_2'>" + mustOrNeed + "</td><td align='center'><input type='checkbox' name='item_" + qi + "_32' onclick='checklist_select32(this," + qi + ")' value='YES'></td><td id='td" + qi + "'><input type='hidden' id='item_" + qi + "_310' value='NA'><span id='span_" + qi + "_31' style='display:none;'>YES&nbsp;<input type='checkbox' name='item_" + qi + "_31' onclick='checklist_select(this," + qi + ")' value='YES'>&nbsp;&nbsp;NO&nbsp;<input value='NO' type='checkbox' name='item_" + qi + "_31' onclick='checklist_select(this," + qi + ")'></span></td><td><input type='input' style='width:80px;border:0px;' id='item_" + qi + "_4'></td>");
                         }
                         strHtml.Append("</tr>");
                     }
@@ -130,7 +129,7 @@ namespace altaTec.WebManager
                 }
             }
 
-            if (isAudit == true)
+            if (isAudit)
             {
                 strHtml.Append("<script type='text/javascript'>parent.setDialogTitle('审批意见 - " + flowManager.GetNodeProperty(currNodeId, "JDMC") + "');</script>");
                 strHtml.Append("<table cellpadding='6'>");
