@@ -148,7 +148,7 @@ namespace altaTec
             }
             else
             {
-                dm.ExecuteNonQuery("delete XT_OnlineUsers where LastRegTime<dateadd(ss,-60,getdate())"); ;
+                dm.ExecuteNonQuery("delete XT_OnlineUsers where LastRegTime<dateadd(ss,-60,getdate())");
             }
 
 
@@ -212,7 +212,6 @@ namespace altaTec
                             if (dt.Rows.Count != 0)
                             {
                                 addr = dt.Rows[0][0].ToString();
-                                dt.Rows[0][1].ToString();
                             }
                             else
                             {
@@ -347,9 +346,9 @@ namespace altaTec
         {
             get
             {
-                string UserAgent = (context.Request.UserAgent ?? "").ToLower();
+                string userAgent = (context.Request.UserAgent ?? "").ToLower();
 
-                if ((UserAgent.IndexOf("android") != -1) || (UserAgent.IndexOf("iphone") != -1) || (UserAgent.IndexOf("ipad") != -1))
+                if ((userAgent.IndexOf("android") != -1) || (userAgent.IndexOf("iphone") != -1) || (userAgent.IndexOf("ipad") != -1))
                 {
                     return true;
                 }
@@ -462,7 +461,7 @@ namespace altaTec
             string key = encrStr[1];
             string ktoken = encrStr[2];
 
-            if ((Compare_TokenTime(key) == false) || (TokenIP.ToString() != ktoken))
+            if (!Compare_TokenTime(key) || TokenIP.ToString() != ktoken)
             {
                 return false;
             }
@@ -550,7 +549,6 @@ namespace altaTec
                         if (dt.Rows.Count != 0)
                         {
                             addr = dt.Rows[0][0].ToString();
-                            dt.Rows[0][1].ToString();
                         }
                         else
                         {

@@ -100,14 +100,14 @@ namespace altaTec.Address
 
             foreach (Match match in re.Matches(unicodeString))
             {
-                outStr = outStr.Replace(match.Value, ConverUnicodeStringToChar(match.Value).ToString());
+                outStr = outStr.Replace(match.Value, ConvertUnicodeStringToChar(match.Value).ToString());
             }
 
             return outStr;
 
         }
 
-        private static char ConverUnicodeStringToChar(string str)
+        private static char ConvertUnicodeStringToChar(string str)
         {
             return (char)int.Parse(str.Remove(0, 2), System.Globalization.NumberStyles.HexNumber);
         }
