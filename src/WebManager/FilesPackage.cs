@@ -42,12 +42,12 @@ namespace altaTec.WebManager
             int n = dtEle.Rows.Count;
             int i;
             //获取列表中附件控件关联字段
-            string fileLian = "";
+            string fileFields = "";
             for (i = 0; i < n; i++)
             {
                 if (dtEle.Rows[i]["kjlx"].ToString() == "140")
                 {
-                    fileLian += "," + dtEle.Rows[i]["dyzd"].ToString();
+                    fileFields += "," + dtEle.Rows[i]["dyzd"].ToString();
                 }
             }
 
@@ -56,10 +56,10 @@ namespace altaTec.WebManager
             int j;
             string retFile = ""; //最后返回给的文件
             //获取列表数据
-            if (fileLian != "")
+            if (fileFields != "")
             {
-                fileLian = fileLian.Substring(1);
-                string strSql = "select " + fileLian + " from " + pm.ListTableName + " where " + pm.PrimaryKey + " in (" + ToSqlInList(recordIdList) + ")";
+                fileFields = fileFields.Substring(1);
+                string strSql = "select " + fileFields + " from " + pm.ListTableName + " where " + pm.PrimaryKey + " in (" + ToSqlInList(recordIdList) + ")";
                 DataTable dtFile = dataManager.ExecuteTable(strSql);
                 n = dtFile.Rows.Count;
                 //获取附件字段列队

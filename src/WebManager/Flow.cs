@@ -24,19 +24,19 @@ namespace altaTec.WebManager
             if (dm.ExecuteScalar("select count(*) from XT_LCSL where jlid=?", recordId).ToString() == "0")
             {
                 //流程启动
-                string str_id = dm.ExecuteScalar("select cast(lcid as varchar(30))+'.'+cast(jdid as varchar(30)) from COM_XTCDB where ID=?", menuId).ToString();
+                string flowNode = dm.ExecuteScalar("select cast(lcid as varchar(30))+'.'+cast(jdid as varchar(30)) from COM_XTCDB where ID=?", menuId).ToString();
                 InstanceManager instance = new InstanceManager(context,dm,menuId);
-                instance.FlowNode = str_id;
+                instance.FlowNode = flowNode;
                 instance.PrimaryKeyValue = recordId;
                 instance.Flow.Init(recordId);
-                string leftStr = StringHelper.GetLeftString(str_id);
+                string flowId = StringHelper.GetLeftString(flowNode);
                 string des = StringHelper.GetSubString(instance.Flow.FlowInstanceDescription, 50);
 
                 string sqlstr = "insert into XT_LCSL (lcid,jlid,STARTTIME,STARTOPERATOR,STARTOPERATORCN,STATE,OBJECTID,MS) values (?,?,getdate(),?,?,0,?,?)";
-                dm.Operator.ExecuteNonQuery(sqlstr, leftStr, recordId, userId, UserManager.GetUserCnName(dm, userId), instance.Flow.BusinessObjectID, des);
+                dm.Operator.ExecuteNonQuery(sqlstr, flowId, recordId, userId, UserManager.GetUserCnName(dm, userId), instance.Flow.BusinessObjectID, des);
 
                 sqlstr = "insert into XT_LCRW (ID,lcid,jdid,jlid,jssj,JSRID,FSRID,LX,CXMC,dl,bdlrid,fl) values (?,?,?,?,getdate(),?,?,'新建',?,0,?,?)";
-                dm.Operator.ExecuteNonQuery(sqlstr, dm.GetNewID(), leftStr, StringHelper.GetRightString(str_id), recordId, userId, userId, des, userId, instance.Flow.FlowName);
+                dm.Operator.ExecuteNonQuery(sqlstr, dm.GetNewID(), flowId, StringHelper.GetRightString(flowNode), recordId, userId, userId, des, userId, instance.Flow.FlowName);
             }
             else
             {

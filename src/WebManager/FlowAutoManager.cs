@@ -9,9 +9,6 @@ namespace altaTec.WebManager
 {
     public class FlowAutoManager
     {
-        private bool nodeChecked;
-        private string required;
-
         public FlowAutoManager()
         {
         }
